@@ -70,7 +70,7 @@ public sealed class LicenseManager : IDisposable
         Reevaluate();
         // This throws only when a paid plan is in a usable state; expired paid plans may still
         // claim a trial.
-        if (Snapshot.Plan is LicensePlan.Monthly or LicensePlan.Yearly or LicensePlan.Permanent
+        if (Snapshot.Plan is LicensePlan.Monthly or LicensePlan.Annual or LicensePlan.Perpetual
             && Snapshot.State is LicenseState.Active or LicenseState.GracePeriod or LicenseState.OfflineUntilExpiry)
             throw new InvalidOperationException("已有有效正式授权，无需领取试用。");
         if (!_activationService.IsConfigured)
@@ -168,7 +168,7 @@ public sealed class LicenseManager : IDisposable
         ArgumentNullException.ThrowIfNull(result);
         if (result.License is null || result.ServerTimeUtc == default)
             throw new InvalidDataException("购买授权响应缺少许可证或可信服务时间。");
-        if (expectedPlan is not (LicensePlan.Monthly or LicensePlan.Yearly or LicensePlan.Permanent))
+        if (expectedPlan is not (LicensePlan.Monthly or LicensePlan.Annual or LicensePlan.Perpetual))
             throw new ArgumentException("购买授权必须对应正式套餐。", nameof(expectedPlan));
         return InstallAsync(result.License, result.ServerTimeUtc, cancellationToken, expectedPlan, expectedLicenseId);
     }
@@ -250,7 +250,7 @@ public sealed class LicenseManager : IDisposable
             return snapshot with { State = LicenseState.ClockRollbackOrFuture, Reason = "许可证签发时间晚于当前系统时间。" };
         // Permanent plans ignore ExpiresAt and GraceEndsAt and only switch between Active and
         // OfflineUntilExpiry.
-        if (snapshot.Plan == LicensePlan.Permanent)
+        if (snapshot.Plan == LicensePlan.Perpetual)
             return snapshot with { State = serviceUnavailable ? LicenseState.OfflineUntilExpiry : LicenseState.Active };
         if (snapshot.ExpiresAt is { } expires && expires > now)
             return snapshot with { State = serviceUnavailable ? LicenseState.OfflineUntilExpiry : LicenseState.Active };

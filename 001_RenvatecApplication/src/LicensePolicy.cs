@@ -15,7 +15,7 @@ public sealed class LicensePolicy : ILicensePolicy
         // GraceEndsAt.
         var timeAllowsService = snapshot.Plan == LicensePlan.Trial
             ? snapshot.ExpiresAt is { } trialExpiry && trialExpiry > now
-            : snapshot.Plan == LicensePlan.Permanent
+            : snapshot.Plan == LicensePlan.Perpetual
                 || snapshot.ExpiresAt is not { } expiry || expiry > now
                 || snapshot.State is LicenseState.GracePeriod or LicenseState.OfflineUntilExpiry
                     && snapshot.GraceEndsAt is { } grace && grace > now;

@@ -96,7 +96,7 @@ public sealed class ModbusRtuSession : IModbusSession, IAsyncDisposable
                 TimeSpan.Zero);
         }
 
-        if (enqueueResult != QueueEnqueueResult.Enqueued)
+        if (enqueueResult != QueueEnqueueResult.Added)
         {
             return new RequestResult(null, new RequestQueueFullException("The serial request queue is full."), TimeSpan.Zero);
         }

@@ -28,9 +28,9 @@ public sealed class PointAlarmEvaluator
     /// </summary>
     public AlarmLevel Evaluate(PointSample sample)
     {
-        // Any sample quality other than NONE, or a missing value, leaves the alarm state unchanged
+        // Any sample quality other than Good, or a missing value, leaves the alarm state unchanged
         // and discards confirmation progress.
-        if (sample.Quality != DataQuality.NONE || sample.Engineering is not EngineeringNumber number)
+        if (sample.Quality != DataQuality.Good || sample.Engineering is not EngineeringNumber number)
         {
             ResetPending();
             return Current;

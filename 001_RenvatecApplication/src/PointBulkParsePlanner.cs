@@ -11,7 +11,7 @@ public static class PointBulkParsePlanner
         ArgumentNullException.ThrowIfNull(defaults);
         ArgumentNullException.ThrowIfNull(definitions);
         var current = definitions.ToArray();
-        var layout = PointConfiguration.BuildLayout(readStart, quantity, defaults, current, allowGaps: false, fillDefaults: true, normalizeDefinitions: true);
+        var layout = PointConfiguration.BuildLayout(readStart, quantity, defaults, current, isBit: false, allowMerge: true, fillGaps: true);
         int end = checked(readStart + quantity);
         if (applyStart < readStart || applyStart >= end) throw new ArgumentException("批量解析起始地址必须位于当前读取范围内。");
         var byteOrder = PointValueCodec.NormalizeByteOrder(type, order);
@@ -62,8 +62,8 @@ public static class PointBulkParsePlanner
                 },
             });
         }
-        // fillDefaults is false here because the first pass already filled the gaps.
-        var normalized = PointConfiguration.BuildLayout(readStart, quantity, defaults, result, allowGaps: false, fillDefaults: false, normalizeDefinitions: true);
+        // fillGaps is false here because the first pass already filled the gaps.
+        var normalized = PointConfiguration.BuildLayout(readStart, quantity, defaults, result, isBit: false, allowMerge: true, fillGaps: false);
         return new(applyStart, applyEnd, width, count, inRange.Count(p => p.Value.Settings.ParseMode == PointSettingMode.Override), normalized);
     }
     private static bool HasNonParseMetadata(WorkspaceDataPoint point) => point.IsCustomName || point.IsFavorite || point.Settings.Fields.Any(f => f.Mode != default);

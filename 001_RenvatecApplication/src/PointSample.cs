@@ -31,7 +31,7 @@ public static class PointSampleDecoder
     /// <param name="timestamp">样本时间戳。</param>
     /// <param name="quality">解码成功时使用的数据质量。</param>
     public static PointSample Decode(ReadOnlySpan<byte> responseData, ResolvedPoint point, DateTimeOffset timestamp,
-        DataQuality quality = DataQuality.NONE)
+        DataQuality quality = DataQuality.Good)
     {
         var configuration = point.Configuration;
         // checked turns an overflow of a huge offset into OverflowException; that exception is
@@ -48,7 +48,7 @@ public static class PointSampleDecoder
                 "--",
                 "--",
                 null,
-                DataQuality.EXCEPTION,
+                DataQuality.Invalid,
                 "寄存器数据不足。");
         }
 
@@ -82,7 +82,7 @@ public static class PointSampleDecoder
                 Convert.ToHexString(fragment),
                 "--",
                 null,
-                DataQuality.EXCEPTION,
+                DataQuality.Invalid,
                 error);
         }
     }

@@ -14,7 +14,26 @@ public sealed record PurchaseProduct(
     [property: JsonRequired] int? ValidityDays,
     int MaxDevices,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    string? RefundPolicyVersion = null);
+    string? RefundPolicyVersion = null)
+{
+    /// <summary>
+    /// Only paid plans are sold; a perpetual plan has no validity period and the others need one.
+    /// </summary>
+    public void Validate()
+    {
+        if (!PurchaseContract.IsIdentifier(Id) ||
+            string.IsNullOrWhiteSpace(Name) || Name.Length > 100 ||
+            string.IsNullOrWhiteSpace(Product) || MajorVersion <= 0 ||
+            Plan is not (LicensePlan.Monthly or LicensePlan.Annual or LicensePlan.Perpetual) ||
+            AmountFen <= 0 || Currency is not { Length: 3 } ||
+            (Plan == LicensePlan.Perpetual ? ValidityDays is not null : ValidityDays is not > 0) ||
+            MaxDevices < 1 ||
+            RefundPolicyVersion is not (null or PurchaseContract.RefundPolicy80SevenDays))
+        {
+            throw new InvalidDataException("购买商品信息无效。");
+        }
+    }
+}
 
 public sealed record PurchaseCatalog(
     [property: JsonRequired] bool Enabled,

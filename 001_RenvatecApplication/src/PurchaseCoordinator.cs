@@ -168,7 +168,7 @@ public sealed class PurchaseCoordinator
             // another order is never accepted.
             var snapshot = await _manager.InstallPurchasedLicenseAsync(
                 result, pending.ExpectedPlan, cancellationToken, order.LicenseId).ConfigureAwait(false);
-            if (snapshot.State != LicenseState.Valid || snapshot.LicenseId != order.LicenseId)
+            if (snapshot.State != LicenseState.Active || snapshot.LicenseId != order.LicenseId)
             {
                 throw new InvalidDataException("购买授权未通过订单和有效状态验证，原订单已保留。");
             }

@@ -12,5 +12,6 @@ public enum RegisterScanStatus
     IllegalAddress,
     Unsupported,
     Timeout,
-    CommunicationError
+    CommunicationError,
+    ProtocolError
 }
