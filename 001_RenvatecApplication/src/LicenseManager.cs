@@ -54,6 +54,41 @@ public sealed class LicenseManager : IDisposable
         return _policy.IsAllowed(capability, Snapshot, _clock.UtcNow, out reason);
     }
 
+    /// <summary>
+    /// Loads the cached licence at start. A cache that cannot be read leaves the licence
+    /// InvalidOrTampered, and a clock set back before the last trusted time refuses the licence
+    /// until the clock is corrected; the cached envelope is kept for a refresh either way.
+    /// </summary>
+    public async Task<LicenseSnapshot> InitializeAsync(CancellationToken cancellationToken = default)
+    {
+        LicenseCacheEntry? entry;
+        try { entry = await _cache.LoadAsync(cancellationToken).ConfigureAwait(false); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException or InvalidDataException or PlatformNotSupportedException)
+        {
+            Publish(LicenseSnapshot.Unactivated(_product, _majorVersion) with { State = LicenseState.InvalidOrTampered, Reason = "许可证缓存无法读取：" + ex.Message });
+            return Snapshot;
+        }
+        if (entry is null) return Snapshot;
+        _currentEnvelope = entry.License;
+        var now = _clock.UtcNow;
+        if (now + ClockRollbackTolerance < entry.TrustedUtc)
+        {
+            Publish(Failed("系统时间早于上次可信时间，请校正系统时间后重试。"));
+            return Snapshot;
+        }
+        try
+        {
+            if (entry.SchemaVersion != CurrentSchemaVersion || entry.License.SchemaVersion != CurrentSchemaVersion)
+                throw new InvalidDataException($"不支持的许可证缓存版本 {entry.SchemaVersion}。");
+            Publish(VerifyAndEvaluate(entry.License, now, false));
+        }
+        catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or FormatException or CryptographicException)
+        {
+            Publish(LicenseSnapshot.Unactivated(_product, _majorVersion) with { State = LicenseState.InvalidOrTampered, Reason = ex.Message });
+        }
+        return Snapshot;
+    }
+
     public void Reevaluate()
     {
         // Only usable states are recomputed, so Expired or tampered snapshots are never revived
