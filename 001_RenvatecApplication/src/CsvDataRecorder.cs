@@ -27,6 +27,16 @@ public sealed class CsvDataRecorder : IAsyncDisposable
     private long _failedCount;
     private long _rejectedCount;
 
+    /// <summary>
+    /// Records to a UTF-8 CSV file, appending to one whose header matches and otherwise starting a
+    /// sibling "-v3" file, so rows never land under another version's columns.
+    /// </summary>
+    public CsvDataRecorder(string path, int capacity = 4096)
+        : this(ResolveCompatiblePath(System.IO.Path.GetFullPath(path)), capacity,
+            target => new StreamWriter(target, append: true, new UTF8Encoding(true)), writeHeader: null)
+    {
+    }
+
     internal CsvDataRecorder(string path, int capacity, Func<string, TextWriter> writerFactory, bool? writeHeader = true)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(capacity);
