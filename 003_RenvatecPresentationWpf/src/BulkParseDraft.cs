@@ -92,7 +92,7 @@ public sealed class BulkParseDraft : BindableBase, IDisposable
     public string AddressModeLabel => _addressMode switch
     {
         AddressDisplayMode.ProtocolZeroBased => AppLanguageManager.Format("协议 0 基地址", "Protocol address (0-based)"),
-        AddressDisplayMode.UserOneBased => AppLanguageManager.Format("用户 1 基地址", "User address (1-based)"),
+        AddressDisplayMode.OneBased => AppLanguageManager.Format("用户 1 基地址", "User address (1-based)"),
         _ => AppLanguageManager.Format("传统分区地址", "Traditional reference address"),
     };
     public string StartAddressLabel => AppLanguageManager.Format("起始地址", "Starting Address");

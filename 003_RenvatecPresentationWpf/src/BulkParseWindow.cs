@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Renvatec.Presentation.Wpf.Localization;
-using Renvatec.Presentation.Wpf.Native;
+
 using Renvatec.Protocol;
 
 namespace Renvatec.Presentation.Wpf;

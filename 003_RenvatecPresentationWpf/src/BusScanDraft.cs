@@ -21,7 +21,7 @@ public sealed class BusScanDraft : BindableBase
         _first = source.ScanFirst; _last = source.ScanLast; _delay = source.ScanDelay; _address = source.ScanAddress; _quantity = source.ScanQuantity; _function = source.ScanFunction; _confirmationAttempts = source.ScanConfirmationAttempts; _baudCandidates = source.BaudCandidates; _parityCandidates = source.ScanParityCandidates; _dataBitsCandidates = source.ScanDataBitsCandidates; _stopBitsCandidates = source.ScanStopBitsCandidates;
     }
     public DeviceViewModel TargetDevice { get; }
-    public bool IsSerial => _originalMode is ConnectionMode.SerialRtu or ConnectionMode.SerialAscii;
+    public bool IsSerial => _originalMode is ConnectionMode.ModbusRtu or ConnectionMode.ModbusAscii;
     public string SerialPortName { get => _serialPortName; set => Set(ref _serialPortName, value); }
     public string BaudRateSelection { get => _baudRateSelection; set => Set(ref _baudRateSelection, value); }
     public string Parity { get => _parity; set => Set(ref _parity, value); }

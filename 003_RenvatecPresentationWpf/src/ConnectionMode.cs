@@ -9,10 +9,10 @@ public enum ConnectionMode
     /// Explicit values keep each mode's number fixed if members get reordered.
     /// </summary>
     ModbusTcp = 0,
-    SerialRtu = 1,
-    SerialAscii = 2,
-    ModbusUdp = 3,
-    RtuOverTcp = 4,
-    AsciiOverTcp = 5,
-    AsciiOverUdp = 6,
+    ModbusRtu = 1,
+    ModbusAscii = 2,
+    ModbusTcpOverUdp = 3,
+    ModbusRtuOverTcp = 4,
+    ModbusAsciiOverTcp = 5,
+    ModbusAsciiOverUdp = 6,
 }

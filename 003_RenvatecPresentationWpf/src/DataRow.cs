@@ -186,8 +186,8 @@ public sealed class DataRow : BindableBase
             DataQuality.Timeout => ("超时", "#9A6700"),
             DataQuality.Disconnected => ("已断开", "#9A6700"),
             DataQuality.Invalid => ("数据无效", "#9A6700"),
-            DataQuality.DeviceError => ("设备异常", "#9A6700"),
-            DataQuality.WriteUncertain => ("写入结果未知", "#9A6700"),
+            DataQuality.DeviceException => ("设备异常", "#9A6700"),
+            DataQuality.UnknownWriteResult => ("写入结果未知", "#9A6700"),
             _ => ("协议错误", "#9A6700")
         };
         // Any quality other than Good overrides alarm colouring; with Good quality, LOW and HIGH

@@ -61,7 +61,7 @@ public sealed class ParameterRowEditor : BindableBase
         }
     }
     public string FavoriteActionText => IsFavorite ? AppLanguageManager.Format("取消收藏（随工程保存）", "Remove favorite (saved with the project)") : AppLanguageManager.Format("收藏点位（随工程保存）", "Favorite point (saved with the project)");
-    public bool IsAbnormal => _source is { } row && (row.Quality != DataQuality.Ok || row.AlarmState is "HIGH" or "LOW");
+    public bool IsAbnormal => _source is { } row && (row.Quality != DataQuality.Good || row.AlarmState is "HIGH" or "LOW");
     public string Address => _source?.DisplayAddressRange ?? "—";
     public string Value => _source?.Value ?? "—";
     public string Quality => _source is null ? "" : AppLanguageManager.T(_source.QualityText);
@@ -206,7 +206,7 @@ public sealed class ParameterRowEditor : BindableBase
             {
                 [PointId] = Settings with
                 {
-                    ParseMode = PointSettingMode.Custom,
+                    ParseMode = PointSettingMode.Override,
                     DataType = type,
                     ByteOrder = order
                 }

@@ -102,7 +102,7 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
     /// </summary>
     private bool HasUsablePaidLicense =>
         _manager.Snapshot.Plan is LicensePlan.Monthly or LicensePlan.Annual or LicensePlan.Perpetual
-        && _manager.Snapshot.State is LicenseState.Active or LicenseState.Grace or LicenseState.ServiceUnavailable;
+        && _manager.Snapshot.State is LicenseState.Active or LicenseState.GracePeriod or LicenseState.OfflineUntilExpiry;
 
     /// <summary>
     /// Buying is blocked while a paid licence is usable, while verification has failed, or while an
@@ -113,7 +113,7 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
         && !_purchaseCatalogLoading
         && _purchaseCatalogEnabled
         && !HasUsablePaidLicense
-        && _manager.Snapshot.State != LicenseState.VerificationFailed
+        && _manager.Snapshot.State != LicenseState.InvalidOrTampered
         && _purchaseCoordinator.Pending == null;
 
     public bool CanBuyMonthly => CanBuyPlans && MonthlyProduct != null;
@@ -449,18 +449,18 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
     public bool HasLicense => _manager.HasCachedLicense;
     public bool NeedsActivation => _manager.Snapshot.State is LicenseState.Unactivated
         or LicenseState.Expired or LicenseState.Revoked
-        or LicenseState.DeviceMismatch or LicenseState.VerificationFailed;
+        or LicenseState.DeviceMismatch or LicenseState.InvalidOrTampered;
     public string StateBackground => _manager.Snapshot.State switch
     {
         LicenseState.Active => "#E5F5ED",
-        LicenseState.Grace or LicenseState.ServiceUnavailable => "#FFF4D6",
+        LicenseState.GracePeriod or LicenseState.OfflineUntilExpiry => "#FFF4D6",
         LicenseState.Unactivated => "#E8F3F8",
         _ => "#FDECEB"
     };
     public string StateForeground => _manager.Snapshot.State switch
     {
         LicenseState.Active => "#18794E",
-        LicenseState.Grace or LicenseState.ServiceUnavailable => "#9A6700",
+        LicenseState.GracePeriod or LicenseState.OfflineUntilExpiry => "#9A6700",
         LicenseState.Unactivated => "#0B6E99",
         _ => "#B42318"
     };
@@ -633,10 +633,10 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
         AddCapability(Capability.SaveProject, "保存工程");
         AddCapability(Capability.ViewAndExportData, "查看与导出数据");
         AddCapability(Capability.ConnectDevice, "连接设备");
-        AddCapability(Capability.ManualRequest, "读取一次");
-        AddCapability(Capability.ContinuousPolling, "连续轮询");
-        AddCapability(Capability.BusScan, "总线扫描");
-        AddCapability(Capability.SafeWrite, "安全写入");
+        AddCapability(Capability.Read, "读取一次");
+        AddCapability(Capability.Polling, "连续轮询");
+        AddCapability(Capability.BusScanning, "总线扫描");
+        AddCapability(Capability.Write, "安全写入");
         RefreshCommands();
     }
 
@@ -674,12 +674,12 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
     {
         LicenseState.Unactivated => "未激活",
         LicenseState.Active => "有效",
-        LicenseState.Grace => "宽限期",
+        LicenseState.GracePeriod => "宽限期",
         LicenseState.Expired => "已到期",
         LicenseState.Revoked => "已撤销",
         LicenseState.DeviceMismatch => "设备不匹配",
-        LicenseState.ServiceUnavailable => "服务不可用",
-        LicenseState.VerificationFailed => "验证失败",
+        LicenseState.OfflineUntilExpiry => "服务不可用",
+        LicenseState.InvalidOrTampered => "验证失败",
         _ => state.ToString()
     };
 

@@ -35,7 +35,6 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
     /// Every field is quoted and embedded quotes are doubled, so commas, quotes and line breaks in
     /// a value stay inside one CSV cell.
     /// </summary>
-    private static string Csv(string value) => "\"" + value.Replace("\"", "\"\"") + "\"";
 
     private void SaveSerialTemplate()
     {
@@ -172,7 +171,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
                     scanProbe,
                     TimeSpan.FromMilliseconds(delay),
                     attempts,
-                    device.Mode == ConnectionMode.SerialAscii ? ModbusWireFormat.Ascii : ModbusWireFormat.Rtu).ProbeAsync(configuration.baud, _scanCancellation.Token);
+                    device.Mode == ConnectionMode.ModbusAscii ? ModbusWireFormat.Ascii : ModbusWireFormat.Rtu).ProbeAsync(configuration.baud, _scanCancellation.Token);
                 // This check runs again after the probe returns, so a cancelled probe adds no row
                 // and cannot count toward the detected settings.
                 _scanCancellation.Token.ThrowIfCancellationRequested();
@@ -320,7 +319,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         if (dialog.ShowDialog() != true) return;
         var lines = new List<string> { "Time,Device,Transport,Direction,Correlation,Bytes,Elapsed,Frame,Detail" };
         // Rows are reversed so that the exported file is in chronological order, oldest first.
-        lines.AddRange(TrafficRows.Reverse().Select(row => string.Join(",", Escape(row.Time), Escape(row.Device), Escape(row.Transport), Escape(row.Direction), Escape(row.CorrelationId), row.ByteCount, Escape(row.Elapsed), Escape(row.HexFrame), Escape(row.Detail))));
+        lines.AddRange(TrafficRows.Reverse().Select(row => string.Join(",", Csv(row.Time), Csv(row.Device), Csv(row.Transport), Csv(row.Direction), Csv(row.CorrelationId), row.ByteCount, Csv(row.Elapsed), Csv(row.HexFrame), Csv(row.Detail))));
         File.WriteAllLines(dialog.FileName, lines, new UTF8Encoding(true));
         AddEvent("EXPORT", AppLanguageManager.Format("通信报文已导出：{0}", "Communication frames exported: {0}", dialog.FileName));
         _telemetry.Track("export.completed", new Dictionary<string, object?> { ["exportType"] = "traffic", ["result"] = "success" });

@@ -156,7 +156,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
                 RtsEnable = device.RtsEnable,
                 ReadBufferSize = device.ReadBufferSize,
                 WriteBufferSize = device.WriteBufferSize,
-                Tasks = device.Tasks.Select(task => task.CaptureConfiguration(includeVolatile: false)).ToList()
+                Tasks = device.Tasks.Select(task => task.CaptureConfiguration(copy: false)).ToList()
             }).ToList(),
             Layout = layout
         };
@@ -252,13 +252,13 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
 
     private static string TransportName(DeviceViewModel device) => device.Mode switch
     {
-        ConnectionMode.Tcp => "tcp",
-        ConnectionMode.Rtu => "rtu",
-        ConnectionMode.Ascii => "ascii",
-        ConnectionMode.Udp => "udp",
-        ConnectionMode.RtuOverTcp => "rtu_over_tcp",
-        ConnectionMode.AsciiOverTcp => "ascii_over_tcp",
-        ConnectionMode.AsciiOverUdp => "ascii_over_udp",
+        ConnectionMode.ModbusTcp => "tcp",
+        ConnectionMode.ModbusRtu => "rtu",
+        ConnectionMode.ModbusAscii => "ascii",
+        ConnectionMode.ModbusTcpOverUdp => "udp",
+        ConnectionMode.ModbusRtuOverTcp => "rtu_over_tcp",
+        ConnectionMode.ModbusAsciiOverTcp => "ascii_over_tcp",
+        ConnectionMode.ModbusAsciiOverUdp => "ascii_over_udp",
         _ => "unknown"
     };
 
@@ -371,7 +371,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
     /// Starting a scan requires no disposal in progress, a selected device, no bus scan or
     /// exclusive scan running, and a licence that allows manual bus scans.
     /// </summary>
-    bool UiCanStart() => _disposeStarted == 0 && SelectedDevice is not null && _busScanOperationDevice is null && !IsScanning && !SelectedDevice.IsExclusiveScanActive && CheckCapability(Capability.ManualBusScan).Allowed;
+    bool UiCanStart() => _disposeStarted == 0 && SelectedDevice is not null && _busScanOperationDevice is null && !IsScanning && !SelectedDevice.IsExclusiveScanActive && CheckCapability(Capability.BusScanning).Allowed;
     bool UiCanStartSerial() => SelectedDevice?.IsSerial == true && UiCanStart();
     bool UiCanOperateProtocol() => UiCanStartSerial() && CheckCapability(Capability.SerialProtocolTools).Allowed;
     bool UiReadyForTask() => SelectedDevice is not null && !Busy && !SelectedDevice.IsExclusiveScanActive;
@@ -403,7 +403,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
     {
         _licenseManager.Reevaluate();
         // The license text is refreshed on every tick only for licensed plans.
-        if (_licenseManager.Snapshot.Plan == LicensePlan.Licensed)
+        if (_licenseManager.Snapshot.Plan != LicensePlan.None)
         {
             OnPropertyChanged(nameof(LicenseStatusText));
         }

@@ -14,7 +14,7 @@ public sealed partial class MainViewModel
         // _activeAlarmEvents is posted to the captured UI context.
         _uiContext.Post(_ =>
         {
-            if (notification.Kind == AlarmTransitionKind.Occurred)
+            if (notification.Kind == AlarmTransitionKind.Activated)
             {
                 var evt = new AlarmEventViewModel(notification);
                 // Indexer assignment means a second Occurred for the same key replaces the tracked
@@ -120,8 +120,8 @@ public sealed partial class MainViewModel
         ExportAlarmsCommand.NotifyCanExecuteChanged();
     }
 
-    private void AddDevice() => AddDevice(ConnectionMode.Tcp);
-    private void AddSerialDevice() => AddDevice(ConnectionMode.Serial);
+    private void AddDevice() => AddDevice(ConnectionMode.ModbusTcp);
+    private void AddSerialDevice() => AddDevice(ConnectionMode.ModbusRtu);
 
     private void AddDevice(ConnectionMode mode)
     {
@@ -210,7 +210,7 @@ public sealed partial class MainViewModel
             task.Name = AppLanguageManager.Format("扫描结果 {0} {1}-{2}", "Scan Result {0} {1}-{2}", function == ModbusFunction.ReadHoldingRegisters ? "FC03" : "FC04", range.StartAddress, range.StartAddress + range.Quantity - 1);
             // Single throws if the task offers no read option for this function.
             task.SelectedFunction = task.ReadFunctions.Single(option => option.Function == function);
-            task.AddressDisplayMode = AddressDisplayMode.Decimal;
+            task.AddressDisplayMode = AddressDisplayMode.ProtocolZeroBased;
             task.Address = range.StartAddress.ToString();
             task.Quantity = range.Quantity.ToString();
         }

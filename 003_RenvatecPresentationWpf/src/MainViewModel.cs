@@ -1,6 +1,6 @@
 using System.Text;
 using Renvatec.Application;
-using Renvatec.Application.Import;
+
 using Renvatec.Domain;
 using Renvatec.Infrastructure;
 using Renvatec.Presentation.Wpf.Localization;
@@ -123,7 +123,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         Busy = true;
         try
         {
-            EnsureCapability(Capability.Queries);
+            EnsureCapability(Capability.Read);
             // A snapshot is taken because connecting changes IsConnected while the loop runs.
             foreach (var device in Devices.Where(device => !device.IsConnected).ToArray())
             {
@@ -230,7 +230,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         var errorCategory = "";
         try
         {
-            EnsureCapability(Capability.Queries);
+            EnsureCapability(Capability.Read);
             // Checked before connecting so a shutdown that has begun still records a failure in
             // telemetry instead of starting a connection.
             _lifetimeCancellation.Token.ThrowIfCancellationRequested();
@@ -544,7 +544,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
     {
         // The mask is read as hex whatever the payload format, and is parsed only in Mask mode;
         // other modes pass an empty mask.
-        byte[] mask = ManualMatchMode == SerialMatchMode.Mask
+        byte[] mask = ManualMatchMode == SerialMatchMode.Masked
             ? SerialPayloadCodec.Parse(ManualResponseMask, SerialPayloadFormat.Hex)
             : [];
         return SerialResponseMatcher.IsMatch(actual, expected, ManualMatchMode, mask);

@@ -69,4 +69,4 @@ public sealed record AlarmNotification(
     decimal? LowAlarm = null,
     decimal? HighAlarm = null,
     string EndReason = "",
-    DataQuality Quality = DataQuality.Ok);
+    DataQuality Quality = DataQuality.Good);

@@ -34,8 +34,8 @@ public sealed class PointConfigurationEditorViewModel : BindableBase
     public IReadOnlyList<PointByteOrderOption> ByteOrders => PointByteOrderOption.For(DisplayDataType);
 
     public IReadOnlyList<PointModeOption> ParseModes => IsDefaults
-        ? [new(PointSettingMode.Custom, "分组默认".T())]
-        : [new(PointSettingMode.Inherit, "继承默认".T()), new(PointSettingMode.Custom, "自定义".T())];
+        ? [new(PointSettingMode.Override, "分组默认".T())]
+        : [new(PointSettingMode.Inherit, "继承默认".T()), new(PointSettingMode.Override, "自定义".T())];
 
     public bool ParseSelected { get => _parseSelected; set { if (Set(ref _parseSelected, value)) Notify(); } }
     public PointSettingMode ParseMode { get => _parseMode; set { if (Set(ref _parseMode, value)) Notify(); } }
@@ -58,9 +58,9 @@ public sealed class PointConfigurationEditorViewModel : BindableBase
         set { if (Set(ref _byteOrder, PointValueCodec.NormalizeByteOrder(DataType, value))) Notify(); }
     }
 
-    public DisplayDataType DisplayDataType { get => ParseMode == PointSettingMode.Inherit ? _defaults.DataType : DataType; set { if (ParseMode == PointSettingMode.Custom) DataType = value; } }
-    public ByteOrder DisplayByteOrder { get => ParseMode == PointSettingMode.Inherit ? PointValueCodec.NormalizeByteOrder(_defaults.DataType, _defaults.ByteOrder) : ByteOrder; set { if (ParseMode == PointSettingMode.Custom) ByteOrder = value; } }
-    public bool CanEditParse => ParseSelected && ParseMode == PointSettingMode.Custom;
+    public DisplayDataType DisplayDataType { get => ParseMode == PointSettingMode.Inherit ? _defaults.DataType : DataType; set { if (ParseMode == PointSettingMode.Override) DataType = value; } }
+    public ByteOrder DisplayByteOrder { get => ParseMode == PointSettingMode.Inherit ? PointValueCodec.NormalizeByteOrder(_defaults.DataType, _defaults.ByteOrder) : ByteOrder; set { if (ParseMode == PointSettingMode.Override) ByteOrder = value; } }
+    public bool CanEditParse => ParseSelected && ParseMode == PointSettingMode.Override;
     public bool CanEditByteOrder => CanEditParse && HasByteOrder;
     public bool HasByteOrder => true;
     public bool HasNoByteOrder => !HasByteOrder;
@@ -72,7 +72,7 @@ public sealed class PointConfigurationEditorViewModel : BindableBase
 
     public static PointSettings DefaultsAsSettings(PointDefaults d) => new()
     {
-        ParseMode = PointSettingMode.Custom,
+        ParseMode = PointSettingMode.Override,
         DataType = d.DataType,
         ByteOrder = d.ByteOrder,
         Scale = PointSetting.Custom(d.Scale),
@@ -145,8 +145,8 @@ public sealed class PointConfigurationEditorViewModel : BindableBase
             Scale = s.Scale.Value,
             EngineeringOffset = s.EngineeringOffset.Value,
             Unit = s.Unit.Value,
-            LowAlarm = s.LowAlarm.Mode == PointSettingMode.Off ? "" : s.LowAlarm.Value,
-            HighAlarm = s.HighAlarm.Mode == PointSettingMode.Off ? "" : s.HighAlarm.Value,
+            LowAlarm = s.LowAlarm.Mode == PointSettingMode.Disabled ? "" : s.LowAlarm.Value,
+            HighAlarm = s.HighAlarm.Mode == PointSettingMode.Disabled ? "" : s.HighAlarm.Value,
             LowHysteresis = s.LowHysteresis.Value,
             HighHysteresis = s.HighHysteresis.Value,
             ConsecutiveSamples = s.ConsecutiveSamples.Value,
@@ -157,7 +157,7 @@ public sealed class PointConfigurationEditorViewModel : BindableBase
     public void AdoptParse(DisplayDataType type, ByteOrder? order)
     {
         _parseSelected = true;
-        _parseMode = PointSettingMode.Custom;
+        _parseMode = PointSettingMode.Override;
         _dataType = type;
         _byteOrder = PointValueCodec.NormalizeByteOrder(type, order ?? default);
         OnPropertyChanged(string.Empty);

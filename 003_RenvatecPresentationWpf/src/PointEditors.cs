@@ -24,14 +24,14 @@ public sealed class PointFieldEditor : BindableBase
     { Key = key; Label = AppLanguageManager.T(label); DefaultValue = defaultValue; IsBatch = batch; IsMixed = mixed; _selected = !batch;
       // For any mode other than Custom, the editable value starts from the default, so switching
       // to Custom begins with something sensible.
-      _mode = setting.Mode; _value = setting.Mode == PointSettingMode.Custom ? setting.Value : defaultValue;
+      _mode = setting.Mode; _value = setting.Mode == PointSettingMode.Override ? setting.Value : defaultValue;
       bool disableAllowed = key is "LowAlarm" or "HighAlarm";
       // When editing defaults there is nothing to inherit from, so Inherit is left out of the
       // options.
       var inherit = defaults ? [] : new[] { new PointModeOption(PointSettingMode.Inherit, AppLanguageManager.T("继承默认")) };
       // Only the two alarm limits may be switched off; every other key offers Inherit and Custom
       // only.
-      Modes = [.. inherit, new PointModeOption(PointSettingMode.Custom, AppLanguageManager.T("自定义")), .. (disableAllowed ? new[] { new PointModeOption(PointSettingMode.Disabled, AppLanguageManager.Format("关闭", "Disabled")) } : [])]; }
+      Modes = [.. inherit, new PointModeOption(PointSettingMode.Override, AppLanguageManager.T("自定义")), .. (disableAllowed ? new[] { new PointModeOption(PointSettingMode.Disabled, AppLanguageManager.Format("关闭", "Disabled")) } : [])]; }
     public string Key { get; } public string Label { get; } public string DefaultValue { get; } public bool IsBatch { get; } public bool IsMixed { get; }
     /// <summary>
     /// In batch edits with mixed values, an unselected field shows a mixed-value note instead of
@@ -47,13 +47,13 @@ public sealed class PointFieldEditor : BindableBase
     /// Writes are ignored unless the mode is Custom, so inherited or disabled fields cannot change
     /// Value through this binding.
     /// </summary>
-    public string DisplayValue { get => (Selected || !IsMixed) ? Mode switch { PointSettingMode.Inherit => DefaultValue, PointSettingMode.Disabled => "", _ => Value } : ""; set { if (Mode == PointSettingMode.Custom) Value = value; } }
+    public string DisplayValue { get => (Selected || !IsMixed) ? Mode switch { PointSettingMode.Inherit => DefaultValue, PointSettingMode.Disabled => "", _ => Value } : ""; set { if (Mode == PointSettingMode.Override) Value = value; } }
     public string DefaultEditValue {
         get => Mode == PointSettingMode.Disabled ? "" : Value;
         set {
             // For alarm limits a blank entry means Disabled; for example clearing HighAlarm turns
             // the limit off rather than saving an empty custom value.
-            var mode = Key is "LowAlarm" or "HighAlarm" && string.IsNullOrWhiteSpace(value) ? PointSettingMode.Disabled : PointSettingMode.Custom;
+            var mode = Key is "LowAlarm" or "HighAlarm" && string.IsNullOrWhiteSpace(value) ? PointSettingMode.Disabled : PointSettingMode.Override;
             // The backing fields are set directly so Value and Mode change together and Notify
             // runs once.
             if (_value == value && _mode == mode) return;
@@ -62,10 +62,10 @@ public sealed class PointFieldEditor : BindableBase
             Notify();
         }
     }
-    public bool IsValueEnabled => Selected && Mode == PointSettingMode.Custom;
+    public bool IsValueEnabled => Selected && Mode == PointSettingMode.Override;
     /// <summary>
     /// Value is saved only in Custom mode; Inherit and Disabled store an empty string.
     /// </summary>
-    public PointSetting ToSetting() => new() { Mode = Mode, Value = Mode == PointSettingMode.Custom ? Value : "" };
+    public PointSetting ToSetting() => new() { Mode = Mode, Value = Mode == PointSettingMode.Override ? Value : "" };
     public event Action? Changed; private void Notify() { OnPropertyChanged(nameof(IsValueEnabled)); OnPropertyChanged(nameof(SourceText)); OnPropertyChanged(nameof(DisplayValue)); OnPropertyChanged(nameof(DefaultEditValue)); Changed?.Invoke(); }
 }

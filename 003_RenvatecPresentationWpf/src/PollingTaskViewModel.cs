@@ -110,7 +110,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
     /// stale; it simply has no data.
     /// </summary>
     public bool IsDataStale => HasSuccessfulData
-        && (CurrentQuality != DataQuality.Ok || !_device.IsConnected || _freshnessNow - _lastSuccessfulRead!.Value > StaleThreshold);
+        && (CurrentQuality != DataQuality.Good || !_device.IsConnected || _freshnessNow - _lastSuccessfulRead!.Value > StaleThreshold);
 
     /// <summary>
     /// The stale threshold is three poll intervals, but never under 3 s. With an interval of 2000
@@ -156,12 +156,12 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
     private string _name;
     private string _unitId = "1";
     private string _address = "0";
-    private AddressDisplayMode _addressDisplayMode = AddressDisplayMode.ZeroBased;
+    private AddressDisplayMode _addressDisplayMode = AddressDisplayMode.ProtocolZeroBased;
     private string _quantity = "10";
     private string _interval = "1000";
     private string _bulkWriteValues = "0,0";
     private DisplayDataType _displayDataType = DisplayDataType.UInt16;
-    private ByteOrder _byteOrder = ByteOrder.AbCd;
+    private ByteOrder _byteOrder = ByteOrder.Abcd;
     private string _scale = "1";
     private string _offset = "0";
     private string _unit = "";
@@ -214,9 +214,9 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
     public IReadOnlyList<ByteOrder> ByteOrders { get; } = Enum.GetValues<ByteOrder>();
     public IReadOnlyList<AddressDisplayModeOption> AddressDisplayModes { get; } =
     [
-        new("协议 0 基", AddressDisplayMode.ZeroBased),
+        new("协议 0 基", AddressDisplayMode.ProtocolZeroBased),
         new("用户 1 基", AddressDisplayMode.OneBased),
-        new("传统分区地址", AddressDisplayMode.Legacy)
+        new("传统分区地址", AddressDisplayMode.Traditional)
     ];
 
     public PollingTaskViewModel(
@@ -495,7 +495,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         }
     }
 
-    private async Task ReadCoreAsync(CancellationToken cancellationToken, RequestPriority priority = RequestPriority.UserInteractive)
+    private async Task ReadCoreAsync(CancellationToken cancellationToken, RequestPriority priority = RequestPriority.ManualRead)
     {
         var request = CreateReadRequest();
         var epoch = _configurationEpoch;
@@ -521,7 +521,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         // success, rather than the age of the last RefreshDataAge tick.
         _lastSuccessfulRead = DateTimeOffset.Now;
         _freshnessNow = _lastSuccessfulRead.Value;
-        CurrentQuality = DataQuality.Ok;
+        CurrentQuality = DataQuality.Good;
         // Render must run before CaptureSamples, because trend and CSV samples read the row values
         // that Render has just written.
         Render(request, result.Response!.Data);
@@ -602,7 +602,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
                 _pollRequests++;
                 try
                 {
-                    await ReadCoreAsync(cancellationToken, RequestPriority.Polling);
+                    await ReadCoreAsync(cancellationToken, RequestPriority.Poll);
                     _pollSuccesses++;
                 }
                 catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -909,7 +909,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
             {
                 // The acknowledgement is not enough; the target range is read back and compared
                 // before the write is reported as done.
-                readback = await _device.ExecuteReadAsync(WriteReadbackVerifier.CreateReadRequest(request), RequestPriority.UserInteractive, _operationsCancellation.Token);
+                readback = await _device.ExecuteReadAsync(WriteReadbackVerifier.CreateReadRequest(request), RequestPriority.ManualRead, _operationsCancellation.Token);
             }
             catch (Exception ex)
             {
@@ -975,13 +975,13 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
 
     private string TelemetryTransport() => _device.Mode switch
     {
-        ConnectionMode.TcpMaster => "tcp",
-        ConnectionMode.RtuMaster => "rtu",
-        ConnectionMode.AsciiMaster => "ascii",
-        ConnectionMode.UdpMaster => "udp",
-        ConnectionMode.RtuOverTcp => "rtu_over_tcp",
-        ConnectionMode.AsciiOverTcp => "ascii_over_tcp",
-        ConnectionMode.AsciiOverUdp => "ascii_over_udp",
+        ConnectionMode.ModbusTcp => "tcp",
+        ConnectionMode.ModbusRtu => "rtu",
+        ConnectionMode.ModbusAscii => "ascii",
+        ConnectionMode.ModbusTcpOverUdp => "udp",
+        ConnectionMode.ModbusRtuOverTcp => "rtu_over_tcp",
+        ConnectionMode.ModbusAsciiOverTcp => "ascii_over_tcp",
+        ConnectionMode.ModbusAsciiOverUdp => "ascii_over_udp",
         _ => "unknown"
     };
 
@@ -1007,7 +1007,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         RefreshFreshnessProperties();
         // A timeout is applied only while the quality is Ok and there are rows, so a quality that
         // is already degraded is never overwritten with Timeout.
-        if (CurrentQuality != DataQuality.Ok || _lastSuccessfulRead is null || DataRows.Count == 0) return;
+        if (CurrentQuality != DataQuality.Good || _lastSuccessfulRead is null || DataRows.Count == 0) return;
         // This timeout uses the raw interval without the 50 ms floor, unlike StaleThreshold; both
         // still end up at least 3 s because of Math.Max.
         var interval = int.TryParse(Interval, out var milliseconds) ? milliseconds : 1000;
@@ -1351,7 +1351,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         {
             [row.PointId] = row.Definition.Settings with
             {
-                ParseMode = PointSettingMode.Custom,
+                ParseMode = PointSettingMode.Override,
                 DataType = type,
                 ByteOrder = normalized
             }
@@ -1649,7 +1649,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         foreach (var row in DataRows)
         {
             var point = new ResolvedPoint(row.Definition, row.Configuration, row.Offset);
-            var sample = PointSampleDecoder.Decode(data, point, timestamp, DataQuality.Ok);
+            var sample = PointSampleDecoder.Decode(data, point, timestamp, DataQuality.Good);
             _pointSamples[row.PointId] = sample;
             // One evaluator per point is created lazily and holds the hysteresis and debounce
             // state between reads.
@@ -1657,7 +1657,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
             var alarm = evaluator.Evaluate(sample);
             // Only good-quality samples drive alarm transitions; a bad decode neither raises nor
             // clears an alarm.
-            if (sample.Quality == DataQuality.Ok) PublishPointAlarm(row, alarm, sample.DisplayValue, timestamp);
+            if (sample.Quality == DataQuality.Good) PublishPointAlarm(row, alarm, sample.DisplayValue, timestamp);
             // A point already in alarm whose quality changes gets a separate quality notification,
             // so the alarm list can mark its value as doubtful.
             if (row.Quality != sample.Quality && alarm != AlarmLevel.Normal)
@@ -1787,7 +1787,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         var trend = TrendDataRow;
         // Only good, finite values are plotted, so NaN or infinity from a failed decode never
         // reaches the chart.
-        if (trend?.Quality == DataQuality.Ok && double.IsFinite(trend.NumericValue))
+        if (trend?.Quality == DataQuality.Good && double.IsFinite(trend.NumericValue))
         {
             TrendPoints.Add(new TrendPoint(
                 now, trend.NumericValue, trend.PointId, trend.Name,
@@ -1898,11 +1898,11 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
             // Link/Protocol loss keeps historical values. Any future successful sample
             // must drive its configured hysteresis/debounce again; polling alone must
             // not reuse the previous HIGH/LOW state merely because data is stale.
-            if (quality != DataQuality.Ok && _pointAlarms.TryGetValue(row.PointId, out var evaluator))
+            if (quality != DataQuality.Good && _pointAlarms.TryGetValue(row.PointId, out var evaluator))
                 evaluator.ResetPending();
             // Each degraded quality change is written to CSV with the held value, so the file
             // shows when data stopped being live.
-            if (quality != DataQuality.Ok)
+            if (quality != DataQuality.Good)
             {
                 RecordPoint(row, DateTimeOffset.Now);
             }

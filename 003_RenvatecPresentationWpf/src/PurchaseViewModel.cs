@@ -174,8 +174,8 @@ public sealed class PurchaseViewModel : BindableBase, IAsyncDisposable
         {
             _manager.Reevaluate();
             var snapshot = _manager.Snapshot;
-            var paidActive = snapshot.Plan is LicensePlan.Monthly or LicensePlan.Annual or LicensePlan.Lifetime;
-            var currentWindowsAuthorization = snapshot.State is LicenseState.Active or LicenseState.Grace ||
+            var paidActive = snapshot.Plan is LicensePlan.Monthly or LicensePlan.Annual or LicensePlan.Perpetual;
+            var currentWindowsAuthorization = snapshot.State is LicenseState.Active or LicenseState.GracePeriod ||
                 snapshot.State == LicenseState.RetiredPlan;
             // A license cache that failed to read blocks new orders even when no paid license is
             // visible, because the existing license state is unknown. A paid plan blocks them only
@@ -412,7 +412,7 @@ public sealed class PurchaseViewModel : BindableBase, IAsyncDisposable
                 await _manager.InitializeAsync(token);
                 // An Invalid state after reload is treated as an unreadable cache and blocks new
                 // orders through EligibleForNewLicense.
-                _licenseCacheReadFailed = _manager.Snapshot.State == LicenseState.Invalid;
+                _licenseCacheReadFailed = _manager.Snapshot.State == LicenseState.InvalidOrTampered;
             }
             var catalogLoaded = await LoadProductsCoreAsync(token);
             // Set even when the catalog failed, so reload and restore commands become available.

@@ -6,6 +6,7 @@ using System.Text;
 using System.Windows.Data;
 using Microsoft.Win32;
 using Renvatec.Application;
+using LicenseManager = Renvatec.Application.LicenseManager;
 using Renvatec.Domain;
 using Renvatec.Presentation.Wpf.Localization;
 using Renvatec.Protocol;
@@ -438,7 +439,7 @@ public sealed class RegisterScanViewModel : BindableBase, IDisposable
     {
         RegisterResultFilter.Readable => status == RegisterScanStatus.Readable,
         RegisterResultFilter.Errors => status != RegisterScanStatus.Readable,
-        RegisterResultFilter.Timeout => status == RegisterScanStatus.TimedOut,
+        RegisterResultFilter.Timeout => status == RegisterScanStatus.Timeout,
         _ => true
     };
 

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using Renvatec.Application;
+using LicenseManager = Renvatec.Application.LicenseManager;
 using MessageBox = System.Windows.MessageBox;
 using Renvatec.Presentation.Wpf.Localization;
 

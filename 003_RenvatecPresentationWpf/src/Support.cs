@@ -3,10 +3,10 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Renvatec.Application;
-using Renvatec.Application.Alarms;
-using Renvatec.Application.Configuration;
-using Renvatec.Communication.Modbus;
-using Renvatec.Infrastructure.Modbus;
+
+
+
+
 using Renvatec.Presentation.Wpf.Localization;
 
 namespace Renvatec.Presentation.Wpf;
