@@ -10,7 +10,7 @@ namespace Renvatec.Application;
 /// </summary>
 public static class ModbusAddressFormatter
 {
-    public static int Parse(string text, AddressDisplayMode mode, ModbusFunction function)
+    public static ushort Parse(string text, AddressDisplayMode mode, ModbusFunction function)
     {
         var trimmed = text?.Trim() ?? "";
         if (!int.TryParse(trimmed, NumberStyles.None, CultureInfo.InvariantCulture, out var value))
@@ -24,7 +24,7 @@ public static class ModbusAddressFormatter
         };
         if (address is < 0 or > ushort.MaxValue)
             throw new ArgumentException(mode == AddressDisplayMode.OneBased ? "用户地址必须是 1..65536。" : "协议地址必须是 0..65535。");
-        return address;
+        return (ushort)address;
     }
 
     public static string Format(int address, AddressDisplayMode mode, ModbusFunction function) => mode switch

@@ -30,7 +30,7 @@ public partial class DataWindowSettingsWindow : Window
 
     public static DataWindowSettingsWindow? ShowFor(PollingTaskViewModel task, Window owner)
     {
-        var existing = Application.Current.Windows.OfType<DataWindowSettingsWindow>()
+        var existing = System.Windows.Application.Current.Windows.OfType<DataWindowSettingsWindow>()
             .FirstOrDefault(window => window.IsVisible && window.Owner == owner);
         if (existing is not null)
         {

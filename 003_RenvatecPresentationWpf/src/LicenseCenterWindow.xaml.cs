@@ -25,8 +25,11 @@ public partial class LicenseCenterWindow : Window
 
     public LicenseCenterWindow(LicenseManager manager, ITelemetryService? telemetry = null,
         PurchaseCoordinator? purchaseCoordinator = null,
-        string entrySource = "unknown")
+        string entrySource = "unknown", string? preferredPage = null)
     {
+        // The about page is the same window opened from the about entry: it reports that source
+        // and shows the product header first.
+        if (preferredPage == "about") entrySource = "about";
         _manager = manager;
         // A null telemetry argument falls back to the shared no-op service, so the window's own
         // calls never need a null check.
@@ -40,6 +43,7 @@ public partial class LicenseCenterWindow : Window
         DataContext = _viewModel;
         // Work that needs the laid-out window (viewport fit) or network (product loading) waits
         // for Loaded instead of running in the constructor.
+        if (preferredPage == "about") Title = AppLanguageManager.T("关于");
         Loaded += async (_, _) =>
         {
             WindowViewport.Fit(this);

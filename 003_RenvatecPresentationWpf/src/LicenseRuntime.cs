@@ -56,7 +56,7 @@ public static class LicenseRuntime
         // folder.
         var offline = Path.Combine(AppContext.BaseDirectory, "renvatec-offline-license.mmslic");
         return new LicenseManager(Product, MajorVersion, verifier, new LicensePolicy(),
-            cache, activation, deviceIdentity, offlineLicensePath: offline);
+            cache, activation, deviceIdentity, portableLicensePath: offline);
     }
 
     /// <summary>每个授权管理器共用同一个购买协调器；待处理购买保存在独立的 purchase.pending 中。</summary>

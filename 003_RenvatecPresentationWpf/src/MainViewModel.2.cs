@@ -42,7 +42,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         if (dialog.ShowDialog() != true) return;
         var timing = GetManualSerialTiming();
         // Timeouts are truncated to whole milliseconds when they are stored.
-        var template = new SerialProtocolTemplate { Name = Path.GetFileNameWithoutExtension(dialog.FileName), Format = ManualPayloadFormat, MatchMode = ManualMatchMode, Request = ManualRtuRequest, ExpectedResponse = ManualExpectedResponse, Mask = ManualResponseMask, AppendModbusCrc = ManualRtuAutoCrc, ResponseTimeoutMilliseconds = (int)timing.Response.TotalMilliseconds, InterByteTimeoutMilliseconds = (int)timing.InterByte.TotalMilliseconds };
+        var template = new SerialProtocolTemplate { Name = Path.GetFileNameWithoutExtension(dialog.FileName), Format = ManualPayloadFormat, MatchMode = ManualMatchMode, Request = ManualRtuRequest, ExpectedResponse = ManualExpectedResponse, Mask = ManualResponseMask, AppendModbusCrc = ManualRtuAutoCrc, ResponseTimeoutMilliseconds = (int)timing.ResponseTimeout.TotalMilliseconds, InterByteTimeoutMilliseconds = (int)timing.InterByteTimeout.TotalMilliseconds };
         File.WriteAllText(dialog.FileName, JsonSerializer.Serialize(template, new JsonSerializerOptions { WriteIndented = true }));
         AddEvent("SERIAL", AppLanguageManager.Format("协议模板已保存：{0}", "Protocol template saved: {0}", dialog.FileName));
     }

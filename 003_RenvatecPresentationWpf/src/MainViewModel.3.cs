@@ -52,7 +52,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
     public async Task<string?> ExportStationPointTableAsync(DeviceViewModel device, string unitId)
     {
         ArgumentNullException.ThrowIfNull(device);
-        WorkspaceDevice workspaceDevice = CaptureDevice(device, includeVolatile: false);
+        WorkspaceDevice workspaceDevice = CaptureDevice(device, copy: false);
         // Characters that are illegal in file names are replaced with '_' so the device name can
         // form part of the default path.
         string safeDeviceName = string.Concat(device.Name.Select(character => Path.GetInvalidFileNameChars().Contains(character) ? '_' : character));

@@ -199,7 +199,7 @@ public sealed partial class MainViewModel
             throw new ArgumentOutOfRangeException(nameof(quantity));
         // The range is split into chunks of at most 125 registers. For example, quantity 300 gives
         // three groups of 125, 125 and 50.
-        var ranges = RegisterTaskRangePlanner.Split(startAddress, quantity, maxReadQuantity: 125);
+        var ranges = RegisterTaskRangePlanner.Split(startAddress, quantity, maximumQuantity: 125);
         for (var index = 0; index < ranges.Count; index++)
         {
             var range = ranges[index];
@@ -467,7 +467,7 @@ public sealed partial class MainViewModel
             foreach (var task in station)
             {
                 var taskKey = $"{stationKey}/task:{device.Tasks.IndexOf(task)}";
-                var taskNode = CreateNavigationNode(taskKey, NavigationNodeKind.RegisterGroup, task.Name, device, task, station.Key, isSelected: false);
+                var taskNode = CreateNavigationNode(taskKey, NavigationNodeKind.RegisterGroup, task.Name, device, task, station.Key, defaultExpanded: false);
                 if (allowFallbackSelection && ReferenceEquals(task, SelectedTask))
                 {
                     taskNode.IsSelected = true;

@@ -394,7 +394,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
                 var started = DateTime.UtcNow;
                 try
                 {
-                    var definition = device.CreateSerialDefinition(baudRate: baudRate);
+                    var definition = device.CreateSerialDefinition(overrideBaudRate: baudRate);
                     await using var transport = new SerialRtuTransport(definition);
                     await transport.ConnectAsync(_scanCancellation.Token);
                     // Starts empty so the history and result row show no bytes if no exchange

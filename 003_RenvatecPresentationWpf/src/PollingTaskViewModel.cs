@@ -1566,7 +1566,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
                 IsRegisterTask ? point.Configuration.Unit : "",
                 point.Definition,
                 point.Configuration,
-                isDiscrete: !IsRegisterTask);
+                isBit: !IsRegisterTask);
             // Row state is carried over only for the same point id on the same source; after a
             // source change every row starts with no sample.
             if (!sourceChanged && previousRows.TryGetValue(row.PointId, out var oldRow))

@@ -60,6 +60,7 @@ public sealed class AlarmEventViewModel : BindableBase
         get => _acknowledgedAt;
         private set { if (Set(ref _acknowledgedAt, value)) OnPropertyChanged("IsAcknowledged"); }
     }
+    public bool IsAcknowledged => AcknowledgedAt is not null;
     public string Device => _alarm.Device;
     public string Window => _alarm.Window;
     public string Point => _alarm.Point;
