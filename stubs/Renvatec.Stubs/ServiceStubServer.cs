@@ -141,7 +141,7 @@ public sealed class ServiceStubServer : IDisposable
     public void Dispose()
     {
         _listener.Stop();
-        _loop.Wait();
+        _loop.Wait(TimeSpan.FromSeconds(5));
         _listener.Close();
     }
 }

@@ -51,15 +51,14 @@ public abstract class SerialTransport : ITransport, IObservedTransport
     public async Task<byte[]> ExchangeAsync(byte[] request, TimeSpan timeout, CancellationToken cancellationToken)
     {
         var port = await BeginExchangeAsync(request, cancellationToken).ConfigureAwait(false);
-        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        deadline.CancelAfter(timeout);
+        var deadline = DateTimeOffset.UtcNow + timeout;
         try
         {
-            var response = await ReadFrameAsync((buffer, offset, count) => port.BaseStream.ReadAsync(buffer, offset, count, deadline.Token)).ConfigureAwait(false);
+            var response = await ReadFrameAsync((buffer, offset, count) => ReadAsync(port, buffer, offset, count, deadline - DateTimeOffset.UtcNow, cancellationToken)).ConfigureAwait(false);
             Observe(TrafficDirection.Receive, response, "Response");
             return response;
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        catch (TimeoutException)
         {
             throw new TimeoutException($"{_definition.PortName} 在 {timeout.TotalMilliseconds:F0} ms 内没有完整响应。");
         }
@@ -89,14 +88,12 @@ public abstract class SerialTransport : ITransport, IObservedTransport
         var wait = responseTimeout;
         while (true)
         {
-            using var quiet = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            quiet.CancelAfter(wait);
             try
             {
-                var count = await port.BaseStream.ReadAsync(buffer.AsMemory(), quiet.Token).ConfigureAwait(false);
+                var count = await ReadAsync(port, buffer, 0, buffer.Length, wait, cancellationToken).ConfigureAwait(false);
                 received.AddRange(buffer.AsSpan(0, count));
             }
-            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            catch (TimeoutException)
             {
                 break;
             }
@@ -121,6 +118,19 @@ public abstract class SerialTransport : ITransport, IObservedTransport
     public async ValueTask DisposeAsync() => await DisconnectAsync(CancellationToken.None).ConfigureAwait(false);
 
     protected abstract Task<byte[]> ReadFrameAsync(Func<byte[], int, int, Task<int>> read);
+
+    /// <summary>
+    /// A blocking read bounded by the port's read timeout, off the caller's thread; a timeout
+    /// throws TimeoutException, and cancellation is seen between reads.
+    /// </summary>
+    private static Task<int> ReadAsync(SerialPort port, byte[] buffer, int offset, int count, TimeSpan wait, CancellationToken cancellationToken) =>
+        Task.Run(() =>
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (wait <= TimeSpan.Zero) throw new TimeoutException();
+            port.ReadTimeout = Math.Max(1, (int)Math.Ceiling(wait.TotalMilliseconds));
+            return port.Read(buffer, offset, count);
+        }, cancellationToken);
 
     private async Task<SerialPort> BeginExchangeAsync(byte[] frame, CancellationToken cancellationToken)
     {
