@@ -12,5 +12,8 @@ public partial class DeviceSettingsWindow : Window
         AppLanguageManager.Localize(this);
         // Bindings edit the device object directly, with no separate apply step.
         DataContext = device;
+        PortBox.ItemsSource = SerialPortCatalog.GetAvailablePorts();
     }
+
+    private void Close_Click(object sender, RoutedEventArgs e) => Close();
 }

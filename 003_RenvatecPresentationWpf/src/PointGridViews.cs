@@ -46,7 +46,7 @@ public static class PointParseContextMenu
             };
             menu.Items.Add(item);
         }
-        Add("", false); Add("", true);
+        Add("应用到当前参数", false); Add("应用到全部参数", true);
         return menu;
     }
 }
