@@ -43,7 +43,7 @@ public partial class LicenseCenterWindow : Window
         DataContext = _viewModel;
         // Work that needs the laid-out window (viewport fit) or network (product loading) waits
         // for Loaded instead of running in the constructor.
-        if (preferredPage == "about") Title = AppLanguageManager.T("关于");
+        if (preferredPage == "about") Title = AppLanguageManager.T("关于与授权 - Modbus Studio");
         Loaded += async (_, _) =>
         {
             WindowViewport.Fit(this);
