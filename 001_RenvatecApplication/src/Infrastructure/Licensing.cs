@@ -124,13 +124,8 @@ public sealed class HttpLicenseActivationService(HttpClient client, Uri baseAddr
 /// </summary>
 public sealed class WindowsDpapiLicenseCache(string path, string product) : ILicenseCache
 {
-    public async Task<LicenseCacheEntry?> LoadAsync(CancellationToken cancellationToken)
-    {
-        if (!File.Exists(path)) return null;
-        var protectedBytes = await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false);
-        var json = ProtectedData.Unprotect(protectedBytes, Encoding.UTF8.GetBytes(product), DataProtectionScope.CurrentUser);
-        return JsonSerializer.Deserialize<LicenseCacheEntry>(json, HttpLicenseActivationService.JsonOptions);
-    }
+    public Task<LicenseCacheEntry?> LoadAsync(CancellationToken cancellationToken) =>
+        DpapiFile.ReadAsync<LicenseCacheEntry>(path, product, cancellationToken);
 
     public Task SaveAsync(LicenseCacheEntry entry, CancellationToken cancellationToken) =>
         DpapiFile.WriteAsync(path, product, JsonSerializer.SerializeToUtf8Bytes(entry, HttpLicenseActivationService.JsonOptions), cancellationToken);
@@ -144,6 +139,14 @@ public sealed class WindowsDpapiLicenseCache(string path, string product) : ILic
 
 internal static class DpapiFile
 {
+    public static async Task<T?> ReadAsync<T>(string path, string product, CancellationToken cancellationToken)
+    {
+        if (!File.Exists(path)) return default;
+        var protectedBytes = await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false);
+        var json = ProtectedData.Unprotect(protectedBytes, Encoding.UTF8.GetBytes(product), DataProtectionScope.CurrentUser);
+        return JsonSerializer.Deserialize<T>(json, HttpLicenseActivationService.JsonOptions);
+    }
+
     public static async Task WriteAsync(string path, string product, byte[] content, CancellationToken cancellationToken)
     {
         var protectedBytes = ProtectedData.Protect(content, Encoding.UTF8.GetBytes(product), DataProtectionScope.CurrentUser);

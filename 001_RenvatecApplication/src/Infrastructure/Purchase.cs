@@ -55,14 +55,8 @@ public sealed class HttpPurchaseService(HttpClient client, Uri baseAddress) : IP
 /// </summary>
 public sealed class WindowsDpapiPendingPurchaseStore(string path, string product) : IPendingPurchaseStore
 {
-    public async Task<PendingPurchase?> LoadAsync(CancellationToken cancellationToken)
-    {
-        if (!File.Exists(path)) return null;
-        var protectedBytes = await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false);
-        var json = System.Security.Cryptography.ProtectedData.Unprotect(protectedBytes, Encoding.UTF8.GetBytes(product),
-            System.Security.Cryptography.DataProtectionScope.CurrentUser);
-        return JsonSerializer.Deserialize<PendingPurchase>(json, HttpLicenseActivationService.JsonOptions);
-    }
+    public Task<PendingPurchase?> LoadAsync(CancellationToken cancellationToken) =>
+        DpapiFile.ReadAsync<PendingPurchase>(path, product, cancellationToken);
 
     public Task SaveAsync(PendingPurchase purchase, CancellationToken cancellationToken) =>
         DpapiFile.WriteAsync(path, product, JsonSerializer.SerializeToUtf8Bytes(purchase, HttpLicenseActivationService.JsonOptions), cancellationToken);
