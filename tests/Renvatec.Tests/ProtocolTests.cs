@@ -50,3 +50,38 @@ public class ProtocolTests
         Assert.Equal((DisplayDataType.UInt16, ByteOrder.Badc, 2m, "°C"), (overridden.DataType, overridden.ByteOrder, overridden.Scale, overridden.Unit));
     }
 }
+
+public class TrafficAndAddressTests
+{
+    [Fact]
+    public void MonitorDecodesARequestAndFlagsADamagedReply()
+    {
+        var request = TrafficFrameDecoder.Describe("RTU", TrafficDirection.Transmit, Convert.FromHexString("010300000002C40B"), "");
+        var damaged = TrafficFrameDecoder.Describe("RTU", TrafficDirection.Receive, Convert.FromHexString("010304000100022A33"), "");
+        var tcp = TrafficFrameDecoder.Describe("TCP", TrafficDirection.Receive, Convert.FromHexString("000700000003018302"), "");
+
+        Assert.Contains(request, field => field is { Field: "数量", Value: "2" });
+        Assert.Contains(damaged, field => field.Field == "CRC" && field.Value.Contains("错误"));
+        Assert.Contains(tcp, field => field.Field == "异常码" && field.Value.Contains("IllegalDataAddress"));
+    }
+
+    [Fact]
+    public void AddressesConvertBetweenDisplayModes()
+    {
+        Assert.Equal(99, ModbusAddressFormatter.Parse("100", AddressDisplayMode.OneBased, ModbusFunction.ReadHoldingRegisters));
+        Assert.Equal(99, ModbusAddressFormatter.Parse("40100", AddressDisplayMode.Traditional, ModbusFunction.ReadHoldingRegisters));
+        Assert.Equal("310100", ModbusAddressFormatter.Format(10_099, AddressDisplayMode.Traditional, ModbusFunction.ReadInputRegisters));
+        Assert.Throws<ArgumentException>(() => ModbusAddressFormatter.Parse("30100", AddressDisplayMode.Traditional, ModbusFunction.ReadHoldingRegisters));
+        Assert.Throws<ArgumentException>(() => ModbusAddressFormatter.Parse("0", AddressDisplayMode.OneBased, ModbusFunction.ReadCoils));
+    }
+
+    [Fact]
+    public void RawSerialPayloadsParseAndMaskedRepliesMatch()
+    {
+        Assert.Equal(new byte[] { 0x41, 0x42, 0x0D, 0x5C }, SerialPayloadCodec.Parse(@"AB\x0D\\", SerialPayloadFormat.Mixed));
+        Assert.Equal(@"AB\x0D\x5C", SerialPayloadCodec.Format(new byte[] { 0x41, 0x42, 0x0D, 0x5C }, SerialPayloadFormat.Mixed));
+        Assert.True(SerialResponseMatcher.IsMatch([0x01, 0x03, 0x7F], [0x01, 0x03, 0x00], SerialMatchMode.Masked, [0xFF, 0xFF, 0x00]));
+        Assert.False(SerialResponseMatcher.IsMatch([0x02, 0x03, 0x7F], [0x01, 0x03, 0x00], SerialMatchMode.Masked, [0xFF, 0xFF, 0x00]));
+        Assert.Throws<ArgumentException>(() => SerialPayloadCodec.Parse("01 0", SerialPayloadFormat.Hex));
+    }
+}
