@@ -13,7 +13,7 @@ namespace Renvatec.Stubs;
 
 public sealed class ServiceStubServer : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly HttpListener _listener;
     private readonly ConcurrentDictionary<string, JsonObject> _orders = new();
     private readonly ConcurrentDictionary<string, string> _credentials = new();
     private readonly JsonArray _catalog;
@@ -21,21 +21,38 @@ public sealed class ServiceStubServer : IDisposable
 
     public ServiceStubServer(string product = "RENVATEC", int majorVersion = 1, int port = 0)
     {
-        if (port == 0)
+        // A free port is looked up when none is given; another listener may take it first, so
+        // the lookup is tried again a few times.
+        for (var attempt = 1; ; attempt++)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var chosen = port == 0 ? FreePort() : port;
+            _listener = new HttpListener();
+            _listener.Prefixes.Add($"http://127.0.0.1:{chosen}/");
+            try
+            {
+                _listener.Start();
+                BaseAddress = new Uri($"http://127.0.0.1:{chosen}/");
+                break;
+            }
+            catch (HttpListenerException) when (port == 0 && attempt < 5)
+            {
+                _listener.Close();
+            }
         }
-        BaseAddress = new Uri($"http://127.0.0.1:{port}/");
         _catalog = new JsonArray(
             Product("monthly", "月付", product, majorVersion, "Monthly", 9_900, 31),
             Product("annual", "年付", product, majorVersion, "Annual", 69_900, 365),
             Product("perpetual", "永久买断", product, majorVersion, "Perpetual", 199_900, null));
-        _listener.Prefixes.Add(BaseAddress.ToString());
-        _listener.Start();
         _loop = Task.Run(ServeAsync);
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     public Uri BaseAddress { get; }

@@ -70,9 +70,10 @@ public class PurchaseAndTelemetryTests
     [Fact]
     public async Task QueueSurvivesAnUnreachableServerAndIsSentLater()
     {
-        var first = new ServiceStubServer();
-        var port = first.BaseAddress.Port;
-        first.Dispose();
+        // A bound socket that does not listen refuses connections, as a stopped server does.
+        var down = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+        down.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        var port = ((System.Net.IPEndPoint)down.LocalEndPoint!).Port;
         var folder = Directory.CreateTempSubdirectory().FullName;
         await using var telemetry = new ProductTelemetryService(new HttpClient(), new TelemetryOptions(new Uri($"http://127.0.0.1:{port}/"), folder, "1.0", "stable"));
 
@@ -80,6 +81,7 @@ public class PurchaseAndTelemetryTests
         await telemetry.FlushAsync(TimeSpan.FromSeconds(2));
         Assert.Single(File.ReadAllLines(Path.Combine(folder, "queue.jsonl")));
 
+        down.Dispose();
         using var server = new ServiceStubServer(port: port);
         await telemetry.FlushAsync(TimeSpan.FromSeconds(5));
         Assert.Equal("trend.opened", (string)server.Received.Single()["name"]!);
