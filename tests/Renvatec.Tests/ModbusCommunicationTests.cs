@@ -108,7 +108,7 @@ public class ModbusCommunicationTests
     public async Task BusScanFindsOnlyTheUnitThatAnswers()
     {
         await using var server = new TcpDeviceServer(Slave(3), StubFraming.Mbap);
-        await using var session = new ModbusTcpSession(new TcpTransport(Tcp(server.Port)), TimeSpan.FromMilliseconds(400));
+        await using var session = new ModbusTcpSession(new TcpTransport(Tcp(server.Port)), Timeout);
         await session.ConnectAsync(CancellationToken.None);
 
         var evidence = new List<ScanEvidence>();

@@ -1,6 +1,10 @@
 using Renvatec.Application;
 using Renvatec.Domain;
 
+// The device and server stand-ins answer within timeouts; test classes run one at a time so a
+// busy class does not starve another's timers on a two-core machine.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Renvatec.Tests;
 
 /// <summary>
