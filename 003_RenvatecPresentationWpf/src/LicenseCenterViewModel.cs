@@ -661,7 +661,7 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
         ClearLocalCommand.NotifyCanExecuteChanged();
     }
 
-    private static string PlanName(LicensePlan plan) => plan switch
+    internal static string PlanName(LicensePlan plan) => plan switch
     {
         LicensePlan.Monthly => "月付",
         LicensePlan.Annual => "年付",
@@ -670,7 +670,7 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
         _ => "无许可证"
     };
 
-    private static string StateName(LicenseState state) => state switch
+    internal static string StateName(LicenseState state) => state switch
     {
         LicenseState.Unactivated => "未激活",
         LicenseState.Active => "有效",

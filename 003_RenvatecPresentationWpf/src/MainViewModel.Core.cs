@@ -278,7 +278,8 @@ public sealed partial class MainViewModel
         {
             var snapshot = _licenseManager.Snapshot;
             var expiry = snapshot.Plan == LicensePlan.Perpetual || snapshot.ExpiresAt is null ? "" : $" · {snapshot.ExpiresAt.Value.ToLocalTime():yyyy-MM-dd}";
-            return AppLanguageManager.Format("授权：{0} · {1}{2}", "License: {0} · {1}{2}", snapshot.Plan, snapshot.State, expiry);
+            return AppLanguageManager.Format("授权：{0} · {1}{2}", "License: {0} · {1}{2}",
+                AppLanguageManager.T(LicenseCenterViewModel.PlanName(snapshot.Plan)), AppLanguageManager.T(LicenseCenterViewModel.StateName(snapshot.State)), expiry);
         }
     }
 
