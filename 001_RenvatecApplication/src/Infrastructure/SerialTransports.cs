@@ -120,16 +120,22 @@ public abstract class SerialTransport : ITransport, IObservedTransport
     protected abstract Task<byte[]> ReadFrameAsync(Func<byte[], int, int, Task<int>> read);
 
     /// <summary>
-    /// A blocking read bounded by the port's read timeout, off the caller's thread; a timeout
-    /// throws TimeoutException, and cancellation is seen between reads.
+    /// A blocking read off the caller's thread, bounded by the port's read timeout in slices of at
+    /// most 200 ms so cancellation is seen promptly; running out of time throws TimeoutException.
     /// </summary>
     private static Task<int> ReadAsync(SerialPort port, byte[] buffer, int offset, int count, TimeSpan wait, CancellationToken cancellationToken) =>
         Task.Run(() =>
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            if (wait <= TimeSpan.Zero) throw new TimeoutException();
-            port.ReadTimeout = Math.Max(1, (int)Math.Ceiling(wait.TotalMilliseconds));
-            return port.Read(buffer, offset, count);
+            var deadline = DateTimeOffset.UtcNow + wait;
+            while (true)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var remaining = deadline - DateTimeOffset.UtcNow;
+                if (remaining <= TimeSpan.Zero) throw new TimeoutException();
+                port.ReadTimeout = Math.Clamp((int)Math.Ceiling(remaining.TotalMilliseconds), 1, 200);
+                try { return port.Read(buffer, offset, count); }
+                catch (TimeoutException) { }
+            }
         }, cancellationToken);
 
     private async Task<SerialPort> BeginExchangeAsync(byte[] frame, CancellationToken cancellationToken)
