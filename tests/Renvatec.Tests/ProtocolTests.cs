@@ -35,6 +35,17 @@ public class ProtocolTests
     }
 
     [Fact]
+    public void TryAllFormatsOffersEveryLayoutAndMarksTooShortOnesUnavailable()
+    {
+        var rows = DataPointMultiParser.Parse(Convert.FromHexString("E97942F6"), 0, 1, 0);
+
+        Assert.Equal(DataPointMultiParser.ColumnKeys, rows.Select(row => row.Key));
+        Assert.Equal("123.456001", rows.Single(row => row.Key == "Float32_CDAB").EngineeringValue);
+        Assert.Equal("59769", rows.Single(row => row.Key == "UInt16").RawValue);
+        Assert.All(rows.Where(row => row.RegisterCount == 4), row => Assert.False(row.IsAvailable));
+    }
+
+    [Fact]
     public void PointSettingsInheritDefaultsUnlessOverridden()
     {
         var defaults = new PointDefaults { DataType = DisplayDataType.Int32, ByteOrder = ByteOrder.Badc, Scale = "0.1", Unit = "°C" };
