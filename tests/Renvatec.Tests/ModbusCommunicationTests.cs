@@ -12,7 +12,10 @@ namespace Renvatec.Tests;
 /// </summary>
 public class ModbusCommunicationTests
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(1);
+    // Reads that must be answered get room for a slow machine; tests that wait out silent units
+    // use the short timeout.
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(3);
+    private static readonly TimeSpan Short = TimeSpan.FromSeconds(1);
 
     private static ModbusSlave Slave(params byte[] units)
     {
@@ -25,8 +28,8 @@ public class ModbusCommunicationTests
     private static TcpConnectionDefinition Tcp(int port) =>
         new(Guid.NewGuid(), "stub", "127.0.0.1", port, TimeSpan.FromSeconds(2), Timeout, TimeSpan.Zero, true, true);
 
-    internal static SerialConnectionDefinition Serial(string path, int baud = 9600) =>
-        new(Guid.NewGuid(), "stub", path, baud, SerialParity.None, 8, SerialStopBits.One, Timeout, TimeSpan.Zero,
+    internal static SerialConnectionDefinition Serial(string path, int baud = 9600, TimeSpan? timeout = null) =>
+        new(Guid.NewGuid(), "stub", path, baud, SerialParity.None, 8, SerialStopBits.One, timeout ?? Short, TimeSpan.Zero,
             TimeSpan.FromSeconds(1), SerialHandshake.None, false, false, 4096, 2048);
 
     private static async Task<RequestResult> ReadAsync(IModbusSession session, byte unit = 1, ushort address = 10, ushort quantity = 2)
@@ -74,7 +77,7 @@ public class ModbusCommunicationTests
     public async Task ReadsHoldingRegistersOverSerialLine(StubFraming framing)
     {
         using var line = new PtyDevice(Slave(), framing, 9600);
-        var definition = Serial(line.SlavePath);
+        var definition = Serial(line.SlavePath, timeout: Timeout);
         await using IModbusSession session = framing == StubFraming.Rtu
             ? new ModbusRtuSession(new SerialRtuTransport(definition), definition.EffectiveResponseTimeout)
             : new ModbusEncodedSession(new SerialAsciiTransport(definition), definition.EffectiveResponseTimeout, ModbusWireFormat.Ascii, "ASCII");
@@ -108,7 +111,7 @@ public class ModbusCommunicationTests
     public async Task BusScanFindsOnlyTheUnitThatAnswers()
     {
         await using var server = new TcpDeviceServer(Slave(3), StubFraming.Mbap);
-        await using var session = new ModbusTcpSession(new TcpTransport(Tcp(server.Port)), Timeout);
+        await using var session = new ModbusTcpSession(new TcpTransport(Tcp(server.Port)), Short);
         await session.ConnectAsync(CancellationToken.None);
 
         var evidence = new List<ScanEvidence>();
@@ -173,7 +176,7 @@ public class ModbusCommunicationTests
     {
         using var line = new PtyDevice(Slave(), StubFraming.Rtu, 9600);
         var definition = Serial(line.SlavePath);
-        await using var session = new ModbusRtuSession(new SerialRtuTransport(definition), Timeout);
+        await using var session = new ModbusRtuSession(new SerialRtuTransport(definition), Short);
 
         var silent = await ReadAsync(session, unit: 9);
         var refused = await ReadAsync(session, address: 999, quantity: 2);

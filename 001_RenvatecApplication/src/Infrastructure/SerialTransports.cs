@@ -120,11 +120,12 @@ public abstract class SerialTransport : ITransport, IObservedTransport
     protected abstract Task<byte[]> ReadFrameAsync(Func<byte[], int, int, Task<int>> read);
 
     /// <summary>
-    /// A blocking read off the caller's thread, bounded by the port's read timeout in slices of at
-    /// most 200 ms so cancellation is seen promptly; running out of time throws TimeoutException.
+    /// A blocking read on a thread of its own, so waiting on the line never holds up the thread
+    /// pool, bounded by the port's read timeout in slices of at most 200 ms so cancellation is seen
+    /// promptly; running out of time throws TimeoutException.
     /// </summary>
     private static Task<int> ReadAsync(SerialPort port, byte[] buffer, int offset, int count, TimeSpan wait, CancellationToken cancellationToken) =>
-        Task.Run(() =>
+        Task.Factory.StartNew(() =>
         {
             var deadline = DateTimeOffset.UtcNow + wait;
             while (true)
@@ -136,7 +137,7 @@ public abstract class SerialTransport : ITransport, IObservedTransport
                 try { return port.Read(buffer, offset, count); }
                 catch (TimeoutException) { }
             }
-        }, cancellationToken);
+        }, cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 
     private async Task<SerialPort> BeginExchangeAsync(byte[] frame, CancellationToken cancellationToken)
     {
