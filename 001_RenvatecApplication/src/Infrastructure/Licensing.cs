@@ -128,7 +128,7 @@ public sealed class WindowsDpapiLicenseCache(string path, string product) : ILic
         DpapiFile.ReadAsync<LicenseCacheEntry>(path, product, cancellationToken);
 
     public Task SaveAsync(LicenseCacheEntry entry, CancellationToken cancellationToken) =>
-        DpapiFile.WriteAsync(path, product, JsonSerializer.SerializeToUtf8Bytes(entry, HttpLicenseActivationService.JsonOptions), cancellationToken);
+        DpapiFile.WriteAsync(path, product, entry, cancellationToken);
 
     public Task ClearAsync(CancellationToken cancellationToken)
     {
@@ -147,8 +147,9 @@ internal static class DpapiFile
         return JsonSerializer.Deserialize<T>(json, HttpLicenseActivationService.JsonOptions);
     }
 
-    public static async Task WriteAsync(string path, string product, byte[] content, CancellationToken cancellationToken)
+    public static async Task WriteAsync<T>(string path, string product, T value, CancellationToken cancellationToken)
     {
+        var content = JsonSerializer.SerializeToUtf8Bytes(value, HttpLicenseActivationService.JsonOptions);
         var protectedBytes = ProtectedData.Protect(content, Encoding.UTF8.GetBytes(product), DataProtectionScope.CurrentUser);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         await File.WriteAllBytesAsync(path + ".tmp", protectedBytes, cancellationToken).ConfigureAwait(false);

@@ -59,7 +59,7 @@ public sealed class WindowsDpapiPendingPurchaseStore(string path, string product
         DpapiFile.ReadAsync<PendingPurchase>(path, product, cancellationToken);
 
     public Task SaveAsync(PendingPurchase purchase, CancellationToken cancellationToken) =>
-        DpapiFile.WriteAsync(path, product, JsonSerializer.SerializeToUtf8Bytes(purchase, HttpLicenseActivationService.JsonOptions), cancellationToken);
+        DpapiFile.WriteAsync(path, product, purchase, cancellationToken);
 
     public Task ClearAsync(CancellationToken cancellationToken)
     {
