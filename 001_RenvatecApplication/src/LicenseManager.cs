@@ -273,9 +273,10 @@ public sealed class LicenseManager : IDisposable
 
     private static LicenseSnapshot Evaluate(LicenseSnapshot snapshot, DateTimeOffset now, bool serviceUnavailable)
     {
-        // A CriticallyVulnerable state from the verifier is returned unchanged and is never
-        // upgraded by any date check below.
-        if (snapshot.State == LicenseState.CriticallyVulnerable) return snapshot;
+        // Only usable states are evaluated from the dates. Any other state, such as a signed
+        // Revoked, CriticallyVulnerable, a device mismatch or an expiry, is returned unchanged and
+        // is never upgraded by any date check below.
+        if (snapshot.State is not (LicenseState.Active or LicenseState.GracePeriod or LicenseState.OfflineUntilExpiry)) return snapshot;
         // NotBefore and IssuedAt may run up to five minutes ahead of the local clock before the
         // licence counts as future-dated. For example, with the clock at 10:00, a NotBefore of
         // 10:04 passes and 10:06 fails.

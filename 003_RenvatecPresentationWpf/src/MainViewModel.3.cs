@@ -371,9 +371,12 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
     /// Starting a scan requires no disposal in progress, a selected device, no bus scan or
     /// exclusive scan running, and a licence that allows manual bus scans.
     /// </summary>
-    bool UiCanStart() => _disposeStarted == 0 && SelectedDevice is not null && _busScanOperationDevice is null && !IsScanning && !SelectedDevice.IsExclusiveScanActive && CheckCapability(Capability.BusScanning).Allowed;
-    bool UiCanStartSerial() => SelectedDevice?.IsSerial == true && UiCanStart();
-    bool UiCanOperateProtocol() => UiCanStartSerial() && CheckCapability(Capability.SerialProtocolTools).Allowed;
+    bool UiCanStart() => UiCanStart(SelectedDevice);
+    bool UiCanStart(DeviceViewModel? device) => _disposeStarted == 0 && device is not null && _busScanOperationDevice is null && !IsScanning && !device.IsExclusiveScanActive && CheckCapability(Capability.BusScanning).Allowed;
+    bool UiCanStartSerial() => UiCanStartSerial(SelectedDevice);
+    bool UiCanStartSerial(DeviceViewModel? device) => device?.IsSerial == true && UiCanStart(device);
+    bool UiCanOperateProtocol() => UiCanOperateProtocol(SelectedDevice);
+    bool UiCanOperateProtocol(DeviceViewModel? device) => UiCanStartSerial(device) && CheckCapability(Capability.SerialProtocolTools).Allowed;
     bool UiReadyForTask() => SelectedDevice is not null && !Busy && !SelectedDevice.IsExclusiveScanActive;
     bool UiCanSelectTask() => SelectedDevice is not null;
     bool UiCanRunTask() => SelectedTask is not null && !Busy;

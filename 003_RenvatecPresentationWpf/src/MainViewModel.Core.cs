@@ -333,12 +333,16 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>
-    /// Bus scan window operations: "units", "raw-baud", "send", "cycle" and "listen".
+    /// Bus scan window operations: "units", "raw-baud", "send", "cycle" and "listen", under the
+    /// rules of the matching scan commands, applied to the given device.
     /// </summary>
     public bool CanExecuteBusScanOperation(DeviceViewModel device, string operation) =>
-        _disposeStarted == 0 && Devices.Contains(device) && _busScanOperationDevice is null && !IsScanning && !device.IsExclusiveScanActive
-        && (operation == "units" || device.IsSerial)
-        && CheckCapability(operation is "units" or "listen" ? Capability.BusScanning : Capability.RawTransmission).Allowed;
+        Devices.Contains(device) && operation switch
+        {
+            "units" => UiCanStart(device),
+            "listen" => UiCanStartSerial(device),
+            _ => UiCanOperateProtocol(device)
+        };
 
     /// <summary>
     /// Applies the window's draft, runs the operation against that device and returns the baud

@@ -123,7 +123,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         Busy = true;
         try
         {
-            EnsureCapability(Capability.Read);
+            EnsureCapability(Capability.ConnectDevice);
             // A snapshot is taken because connecting changes IsConnected while the loop runs.
             foreach (var device in Devices.Where(device => !device.IsConnected).ToArray())
             {
@@ -144,6 +144,10 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
                     AddEvent("ERROR", $"{device.Name}: {AppLanguageManager.T(ex.Message)}");
                 }
             }
+        }
+        catch (Exception ex)
+        {
+            AddEvent("ERROR", AppLanguageManager.T(ex.Message));
         }
         finally
         {
@@ -230,7 +234,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         var errorCategory = "";
         try
         {
-            EnsureCapability(Capability.Read);
+            EnsureCapability(Capability.ConnectDevice);
             // Checked before connecting so a shutdown that has begun still records a failure in
             // telemetry instead of starting a connection.
             _lifetimeCancellation.Token.ThrowIfCancellationRequested();

@@ -45,8 +45,8 @@ public sealed class EcdsaLicenseVerifier : ILicenseVerifier, IDisposable
         if (claims is null || claims.Entitlements is null) throw new InvalidDataException("许可证内容为空。");
         if (claims.Product != _product || claims.MajorVersion != _majorVersion)
             throw new InvalidDataException($"许可证适用于 {claims.Product} {claims.MajorVersion}，不适用于本产品。");
-        // Evaluation sets Active, grace or expiry from the dates; a state the server signed, such
-        // as Revoked, stands.
+        // An unsigned state counts as Active, which evaluation turns into grace, offline or expiry
+        // from the dates; any other state the server signed, such as Revoked, stands unchanged.
         return claims with { Reason = claims.Reason ?? "", State = claims.State == LicenseState.Unactivated ? LicenseState.Active : claims.State };
     }
 
