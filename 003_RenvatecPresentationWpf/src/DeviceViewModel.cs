@@ -591,7 +591,7 @@ public sealed class DeviceViewModel : BindableBase, IAsyncDisposable
         ModbusRequest request, CancellationToken cancellationToken)
     {
         var session = await GetSessionAsync(cancellationToken);
-        var result = await session.ExecuteAsync(request, RequestPriority.ManualRead, cancellationToken);
+        var result = await session.ExecuteAsync(request, RequestPriority.ManualWrite, cancellationToken);
         RecordHealth(result);
         return result;
     }

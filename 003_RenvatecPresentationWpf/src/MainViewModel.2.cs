@@ -227,13 +227,13 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
 
     private static string[] ParseCandidates(string text, IReadOnlyList<string> allowed, string name)
     {
-        // Duplicates are removed case-insensitively, so "even, Even" counts as a single candidate.
-        // An empty list or any value outside the allowed set throws, and no value is ignored
-        // silently.
+        // Duplicates are removed case-insensitively, so "even, Even" counts as a single candidate,
+        // returned in the allowed list's own spelling. An empty list or any value outside the
+        // allowed set throws, and no value is ignored silently.
         var values = text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         if (values.Length == 0 || values.Any(value => !allowed.Contains(value, StringComparer.OrdinalIgnoreCase)))
             throw new ArgumentException(AppLanguageManager.Format("{0}候选包含无效值。允许值：{1}。", "Invalid {0} candidates. Allowed values: {1}.", AppLanguageManager.T(name), string.Join(", ", allowed)));
-        return values;
+        return values.Select(value => allowed.First(option => string.Equals(option, value, StringComparison.OrdinalIgnoreCase))).ToArray();
     }
 
     private static string FormatProgress(int current, int total, DateTime started)

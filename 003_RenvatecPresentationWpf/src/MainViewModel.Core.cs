@@ -181,6 +181,10 @@ public sealed partial class MainViewModel
         set
         {
             if (!Set(ref _selectedDevice, value)) return;
+            // The selected task always belongs to the selected device, and the bus scan's baud
+            // rate follows a serial device's own.
+            if (SelectedTask?.Device != value) SelectedTask = GetPreferredTask(value);
+            if (value is { IsSerial: true }) ScanBaudRateSelection = value.BaudRate;
             RefreshCommands();
             RefreshInteractionContext();
         }

@@ -20,7 +20,6 @@ public partial class MainWindow : Window
         _viewModel = new MainViewModel(telemetry);
         InitializeComponent();
         DataContext = _viewModel;
-        _viewModel.PropertyChanged += ViewModel_PropertyChanged;
         Closing += MainWindow_Closing;
     }
 
@@ -52,15 +51,6 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The point list follows the selected register group.
-    /// </summary>
-    private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName == nameof(MainViewModel.SelectedTask))
-            ParameterList.DataContext = _viewModel.SelectedTask is { } task ? new ParameterListModel(task) : null;
-    }
-
-    /// <summary>
     /// Closing waits for the application's shutdown (devices, telemetry) before the window goes.
     /// </summary>
     private async void MainWindow_Closing(object? sender, CancelEventArgs e)
@@ -87,7 +77,7 @@ public partial class MainWindow : Window
         await Run(async () =>
         {
             var layout = await _viewModel.OpenProjectAsync(dialog.FileName);
-            if (layout.Width > 0 && layout.Height > 0) { Width = layout.Width; Height = layout.Height; }
+            if (layout.Width > 0 && layout.Height > 0) { Left = layout.Left; Top = layout.Top; Width = layout.Width; Height = layout.Height; }
             WindowState = layout.Maximized ? WindowState.Maximized : WindowState.Normal;
         });
     }
@@ -115,6 +105,11 @@ public partial class MainWindow : Window
     };
 
     private void Exit_Click(object sender, RoutedEventArgs e) => Close();
+
+    private async void ExportPointTable_Click(object sender, RoutedEventArgs e)
+    {
+        if (_viewModel.SelectedTask is { } task) await ExportStationPointTableAsync(task.Device, task.UnitId);
+    }
 
     private void AddStation_Click(object sender, RoutedEventArgs e)
     {
@@ -184,8 +179,11 @@ public partial class MainWindow : Window
     private void Language_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: string tag }) return;
-        Run(() => AppLanguageManager.Save(Enum.Parse<AppLanguage>(tag)));
-        MessageBox.Show(this, AppLanguageManager.Format("语言设置已保存，重新启动程序后生效。", "The language setting was saved and takes effect after a restart."), "Modbus Studio");
+        Run(() =>
+        {
+            AppLanguageManager.Save(Enum.Parse<AppLanguage>(tag));
+            MessageBox.Show(this, AppLanguageManager.Format("语言设置已保存，重新启动程序后生效。", "The language setting was saved and takes effect after a restart."), "Modbus Studio");
+        });
     }
 
     private void Run(Action action)
