@@ -12,7 +12,7 @@ public partial class DeviceSettingsWindow : Window
         AppLanguageManager.Localize(this);
         // Bindings edit the device object directly, with no separate apply step.
         DataContext = device;
-        PortBox.ItemsSource = SerialPortCatalog.GetAvailablePorts();
+        device.RefreshAvailableSerialPorts();
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();

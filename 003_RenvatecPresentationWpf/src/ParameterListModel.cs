@@ -158,7 +158,7 @@ public sealed class ParameterListModel : BindableBase
 
     public void ApplySelectedField(string key, PointSetting setting)
     {
-        var changes = SelectedRows.ToDictionary(r => r.PointId, r =>
+        var changes = SelectedRows.Where(r => !r.IsDefault).ToDictionary(r => r.PointId, r =>
             ParameterRowEditor.Replace(Task.DataRows.Single(p => p.PointId == r.PointId).Definition.Settings, key, setting));
         if (changes.Count > 0) Task.ApplyPointChanges(changes);
     }

@@ -25,6 +25,10 @@ public partial class ParameterListView : UserControl
         SearchInput.SetValue(AutomationProperties.NameProperty,
             AppLanguageManager.Format("搜索点名或地址", "Search point names or addresses"));
         AddColumns(PointGrid);
+        // The group default row stands first, above the filtered points.
+        DataContextChanged += (_, _) => PointGrid.ItemsSource = DataContext is ParameterListModel model
+            ? new CompositeCollection { model.Defaults, new CollectionContainer { Collection = model.VisibleRows } }
+            : null;
         PointGrid.CommandBindings.Add(new CommandBinding(ApplicationCommands.Copy,
             new ExecutedRoutedEventHandler((_, args) =>
             {
