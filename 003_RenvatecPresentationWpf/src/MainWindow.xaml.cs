@@ -21,6 +21,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         DataContext = _viewModel;
         Closing += MainWindow_Closing;
+        ContentRendered += OfferPendingPurchase;
     }
 
     public Task ShutdownAsync() => _viewModel.DisposeAsync().AsTask();
@@ -63,6 +64,21 @@ public partial class MainWindow : Window
             _shutdownComplete = true;
             Close();
         }
+    }
+
+    /// <summary>
+    /// A purchase left unfinished by an earlier run opens the purchase window once, after the main
+    /// window is shown.
+    /// </summary>
+    private async void OfferPendingPurchase(object? sender, EventArgs e)
+    {
+        ContentRendered -= OfferPendingPurchase;
+        var coordinator = LicenseRuntime.CreatePurchaseCoordinator(_viewModel.LicenseManager);
+        await Run(async () =>
+        {
+            if (await coordinator.LoadPendingAsync() is not null)
+                PurchaseWindow.ShowFor(this, coordinator, _viewModel.LicenseManager, null, _viewModel.Telemetry, "startup_recovery");
+        });
     }
 
     private void NavigationTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)

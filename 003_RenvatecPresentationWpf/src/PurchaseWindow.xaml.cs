@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
@@ -51,13 +52,15 @@ public partial class PurchaseWindow : Window
         WindowViewport.Fit(this);
         try
         {
-            await PaymentView.EnsureCoreWebView2Async();
+            // The browser data lives in the user's own program folder, not beside the program.
+            await PaymentView.EnsureCoreWebView2Async(await CoreWebView2Environment.CreateAsync(userDataFolder: Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModbusMasterStudio", "WebView2")));
             PaymentView.CoreWebView2.NavigationStarting += PaymentView_NavigationStarting;
             PaymentView.CoreWebView2.NavigationCompleted += PaymentView_NavigationCompleted;
             PaymentView.CoreWebView2.NewWindowRequested += (_, args) => args.Handled = true;
             _viewModel.ReportPaymentComponentReady();
         }
-        catch (Exception ex) when (ex is WebView2RuntimeNotFoundException or InvalidOperationException or COMException)
+        catch (Exception ex) when (ex is WebView2RuntimeNotFoundException or InvalidOperationException or COMException or UnauthorizedAccessException)
         {
             _viewModel.ReportPaymentComponentUnavailable();
         }

@@ -60,8 +60,16 @@ public sealed class ServiceStubServer : IDisposable
     /// <summary>Telemetry events as they arrived, oldest first.</summary>
     public ConcurrentQueue<JsonObject> Received { get; } = new();
 
-    /// <summary>Marks an order paid; no licence is issued for it.</summary>
-    public void MarkPaid(string orderId) => _orders[orderId]["paymentStatus"] = "paid";
+    /// <summary>
+    /// Marks an order paid and reported delivered, so the client may ask to activate it; the
+    /// activation itself is still refused and no licence is issued.
+    /// </summary>
+    public void MarkPaid(string orderId)
+    {
+        _orders[orderId]["paymentStatus"] = "paid";
+        _orders[orderId]["deliveryStatus"] = "issued";
+        _orders[orderId]["licenseId"] = "license-" + orderId;
+    }
 
     private static JsonObject Product(string plan, string name, string product, int majorVersion, string planName, long amount, int? days) => new()
     {

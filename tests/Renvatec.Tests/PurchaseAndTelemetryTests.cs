@@ -35,6 +35,21 @@ public class PurchaseAndTelemetryTests
     }
 
     [Fact]
+    public async Task PaidOrderActivationReachesTheServerAndIsRefusedWithoutInstallingALicence()
+    {
+        using var server = new ServiceStubServer();
+        var (coordinator, store) = Coordinator(server.BaseAddress);
+        var order = await coordinator.CreateOrderAsync((await coordinator.GetProductsAsync()).Products[0]);
+
+        server.MarkPaid(order.Id);
+        var refused = await Assert.ThrowsAsync<LicenseServiceException>(() => coordinator.ActivateAsync());
+
+        Assert.Equal("license_issuance_unavailable", refused.ErrorCode);
+        Assert.Equal("paid", (await coordinator.RefreshOrderAsync()).PaymentStatus);
+        Assert.NotNull(store.Pending);
+    }
+
+    [Fact]
     public async Task StaleQuoteIsRefusedAndCancelledOrderEndsClosed()
     {
         using var server = new ServiceStubServer();

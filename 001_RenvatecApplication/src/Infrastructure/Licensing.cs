@@ -61,7 +61,8 @@ public sealed class EcdsaLicenseVerifier : ILicenseVerifier, IDisposable
 
 /// <summary>
 /// The licence server's JSON API: POST api/license/{trial|activate|refresh|deactivate}. A refusal
-/// carries {"error": code, "message": text}; network failures stay HttpRequestException and an
+/// carries {"error": code, "message": text} and becomes LicenseServiceException; a reply without
+/// that body (a 5xx or 404 from the host) and network failures are HttpRequestException, and an
 /// HTTP timeout becomes TimeoutException.
 /// </summary>
 public sealed class HttpLicenseActivationService(HttpClient client, Uri baseAddress) : ILicenseActivationService, IDisposable
@@ -101,10 +102,11 @@ public sealed class HttpLicenseActivationService(HttpClient client, Uri baseAddr
         }
     }
 
-    internal static async Task<LicenseServiceException> ErrorAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    internal static async Task<Exception> ErrorAsync(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         var text = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-        string code = "http_" + (int)response.StatusCode, message = $"服务返回 {(int)response.StatusCode} {response.ReasonPhrase}。";
+        string? code = null;
+        string message = $"服务返回 {(int)response.StatusCode} {response.ReasonPhrase}。";
         try
         {
             using var document = JsonDocument.Parse(text);
@@ -112,7 +114,9 @@ public sealed class HttpLicenseActivationService(HttpClient client, Uri baseAddr
             if (document.RootElement.TryGetProperty("message", out var detail) && detail.GetString() is { } detailText) message = detailText;
         }
         catch (JsonException) { }
-        return new LicenseServiceException(message, code, response.StatusCode);
+        return code is null
+            ? new HttpRequestException(message, null, response.StatusCode)
+            : new LicenseServiceException(message, code, response.StatusCode);
     }
 
     public void Dispose() => client.Dispose();

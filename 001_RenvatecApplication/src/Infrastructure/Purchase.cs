@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
@@ -9,19 +8,16 @@ namespace Renvatec.Infrastructure;
 /// <summary>
 /// The purchase server's JSON API on the licence server's base address. Every order call posts the
 /// pending purchase (request id, credential, quoted product, device and order id); refusals become
-/// LicenseServiceException, a stale quote as 409 purchase_quote_changed.
+/// LicenseServiceException, a stale quote as 409 purchase_quote_changed, and a reply without the
+/// server's error body (a 404 or 5xx) HttpRequestException with its status.
 /// </summary>
 public sealed class HttpPurchaseService(HttpClient client, Uri baseAddress) : IPurchaseService, IDisposable
 {
     public bool IsConfigured => true;
 
-    /// <summary>
-    /// A server without a catalog (404) does not offer purchase, which reads as a disabled catalog.
-    /// </summary>
     public async Task<PurchaseCatalog> GetProductsAsync(CancellationToken cancellationToken)
     {
         using var response = await client.GetAsync(new Uri(baseAddress, "api/purchase/catalog"), cancellationToken).ConfigureAwait(false);
-        if (response.StatusCode == HttpStatusCode.NotFound) return new PurchaseCatalog(false, []);
         if (!response.IsSuccessStatusCode) throw await HttpLicenseActivationService.ErrorAsync(response, cancellationToken).ConfigureAwait(false);
         return await response.Content.ReadFromJsonAsync<PurchaseCatalog>(HttpLicenseActivationService.JsonOptions, cancellationToken).ConfigureAwait(false)
             ?? throw new InvalidDataException("购买服务返回了空商品列表。");
