@@ -250,7 +250,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         TrafficTextFilter = "";
     }
 
-    private static string TransportName(DeviceViewModel device) => device.Mode switch
+    internal static string TransportName(DeviceViewModel device) => device.Mode switch
     {
         ConnectionMode.ModbusTcp => "tcp",
         ConnectionMode.ModbusRtu => "rtu",

@@ -973,17 +973,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         }
     }
 
-    private string TelemetryTransport() => _device.Mode switch
-    {
-        ConnectionMode.ModbusTcp => "tcp",
-        ConnectionMode.ModbusRtu => "rtu",
-        ConnectionMode.ModbusAscii => "ascii",
-        ConnectionMode.ModbusTcpOverUdp => "udp",
-        ConnectionMode.ModbusRtuOverTcp => "rtu_over_tcp",
-        ConnectionMode.ModbusAsciiOverTcp => "ascii_over_tcp",
-        ConnectionMode.ModbusAsciiOverUdp => "ascii_over_udp",
-        _ => "unknown"
-    };
+    private string TelemetryTransport() => MainViewModel.TransportName(_device);
 
     private static string SuccessRateBucket(double rate) => rate switch
     {
