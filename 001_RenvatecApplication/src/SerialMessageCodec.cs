@@ -57,9 +57,9 @@ public static class SerialPayloadCodec
                 case 't': bytes.Add(0x09); break;
                 case '\\': bytes.Add(0x5C); break;
                 case 'x':
-                    // Exactly two hex digits must follow \x, and any later characters are read as
-                    // plain text.
-                    if (index + 2 >= text.Length || !byte.TryParse(text.AsSpan(index + 1, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var escapedByte))
+                    // Exactly two hex digits must follow \x, with no surrounding white space, and
+                    // any later characters are read as plain text.
+                    if (index + 2 >= text.Length || !byte.TryParse(text.AsSpan(index + 1, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var escapedByte))
                         throw new ArgumentException("\\x 后必须填写两个十六进制字符。");
                     bytes.Add(escapedByte);
                     index += 2;

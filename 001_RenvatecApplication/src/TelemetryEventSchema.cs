@@ -90,13 +90,18 @@ public static class TelemetryEventSchema
             {
                 // One bad key or value fails the whole event. A duplicate key would make Add
                 // throw, which the catch turns into false.
-                if (values.Count >= 16 || !allowed.Contains(key) || !TryValue(eventName, key, value, out var safe)) return false;
+                if (values.Count >= 16 || !allowed.Contains(key) || !TryValue(eventName, key, value, out var safe))
+                {
+                    values.Clear();
+                    return false;
+                }
                 values.Add(key, safe);
             }
             return true;
         }
         catch (Exception)
         {
+            values.Clear();
             return false;
         }
     }

@@ -218,8 +218,8 @@ public sealed class ParameterRowEditor : BindableBase
             ParseError = AppLanguageManager.T(ex.Message);
         }
         // Raised on success and on failure alike, so a bound selector that showed the rejected
-        // choice snaps back to the effective type and order.
-        OnPropertyChanged(nameof(ParseType)); OnPropertyChanged(nameof(ParseOrder));
+        // choice snaps back to the effective type and order, with the orders of that type.
+        OnPropertyChanged(nameof(ParseType)); OnPropertyChanged(nameof(ByteOrders)); OnPropertyChanged(nameof(ParseOrder));
     }
     public void RestoreParsing()
     {

@@ -50,6 +50,7 @@ public sealed class DeviceViewModel : BindableBase, IAsyncDisposable
     private IModbusSession? _session;
     private int _exclusiveScanActive;
     private int _connectionOperationCount;
+    private readonly SemaphoreSlim _connectGate = new(1, 1);
 
     public ObservableCollection<SerialPortOption> SuggestedPortNames { get; } = [];
     public ObservableCollection<PollingTaskViewModel> Tasks { get; } = [];
@@ -376,8 +377,17 @@ public sealed class DeviceViewModel : BindableBase, IAsyncDisposable
         OnPropertyChanged(nameof(IsExclusiveScanActive));
     }
 
+    /// <summary>
+    /// Connects run one at a time, so callers that arrive together share the first session
+    /// instead of each opening its own.
+    /// </summary>
     public Task ConnectAsync(CancellationToken cancellationToken) =>
-        RunConnectionOperationAsync(() => ConnectCoreAsync(cancellationToken));
+        RunConnectionOperationAsync(async () =>
+        {
+            await _connectGate.WaitAsync(cancellationToken);
+            try { await ConnectCoreAsync(cancellationToken); }
+            finally { _connectGate.Release(); }
+        });
 
     /// <summary>
     /// Builds a session from the current settings, and the chosen mode selects the transport and
@@ -558,7 +568,21 @@ public sealed class DeviceViewModel : BindableBase, IAsyncDisposable
         var attempt = 0;
         while (true)
         {
-            var session = await GetSessionAsync(cancellationToken);
+            IModbusSession session;
+            try
+            {
+                session = await GetSessionAsync(cancellationToken);
+            }
+            catch (Exception ex) when (attempt > 0 && attempt < maximumAttempts
+                && ex is not (OperationCanceledException or ObjectDisposedException))
+            {
+                // A reconnect whose connect fails uses up its attempt and waits like a failed poll;
+                // the last attempt's connect error goes to the caller.
+                HealthStatus = AppLanguageManager.Format("正在重连 {0}/{1}", "Reconnecting {0}/{1}", attempt + 1, maximumAttempts);
+                await Task.Delay(delay, cancellationToken);
+                attempt++;
+                continue;
+            }
             var result = await session.ExecuteAsync(request, priority, cancellationToken);
             // A skipped poll is not a real exchange with the device, so it is returned without
             // touching the health counters or triggering a reconnect.

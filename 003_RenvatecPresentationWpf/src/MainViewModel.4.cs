@@ -19,6 +19,13 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
     {
         WorkspaceProjectLoadResult loadResult = await _projectStore.LoadWithRecoveryAsync(path);
         WorkspaceProject project = loadResult.Project;
+        // Enum.Parse throws on an unknown mode or handshake name; every device is parsed here, before
+        // the current workspace is torn down, so such a file leaves the open project as it was.
+        foreach (WorkspaceDevice device in project.Devices)
+        {
+            Enum.Parse<ConnectionMode>(device.ConnectionMode);
+            Enum.Parse<SerialHandshake>(device.Handshake, ignoreCase: true);
+        }
         // The scan must be cancelled and awaited before devices are disposed and cleared, so a
         // running scan never reports into a device or result list that no longer exists.
         CancelActiveScan();
@@ -46,8 +53,6 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         AlarmView.Refresh();
         foreach (WorkspaceDevice device in project.Devices)
         {
-            // Enum.Parse throws on an unknown mode or handshake name, which stops the load partway
-            // through, after the old workspace is already cleared.
             DeviceViewModel item = new DeviceViewModel(device.Name, AddEvent, OnTraffic, null)
             {
                 Mode = Enum.Parse<ConnectionMode>(device.ConnectionMode),

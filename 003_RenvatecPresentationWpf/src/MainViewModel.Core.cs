@@ -98,21 +98,21 @@ public sealed partial class MainViewModel
         RunManualSerialCycleCommand = new AsyncCommand(() => RunBusScanAsync(RunManualSerialCycleAsync), UiCanOperateProtocol);
         ListenSerialCommand = new AsyncCommand(() => RunBusScanAsync(ListenSerialAsync), UiCanStartSerial);
         StopScanCommand = new AsyncCommand(StopScanAsync, UiCanStopScan);
-        ExportScanResultsCommand = new RelayCommand(ExportScanResults, UiCanExportScanResults);
-        ExportSerialHistoryCommand = new RelayCommand(ExportSerialHistory, UiCanExportSerialHistory);
+        ExportScanResultsCommand = new RelayCommand(() => RunReported(ExportScanResults), UiCanExportScanResults);
+        ExportSerialHistoryCommand = new RelayCommand(() => RunReported(ExportSerialHistory), UiCanExportSerialHistory);
         ClearSerialHistoryCommand = new RelayCommand(UiClearSerialHistory, UiCanClearSerialHistory);
         SaveSerialTemplateCommand = new RelayCommand(() => RunReported(SaveSerialTemplate));
         LoadSerialTemplateCommand = new RelayCommand(() => RunReported(LoadSerialTemplate));
-        ExportTrafficCommand = new RelayCommand(ExportTraffic, UiCanExportTraffic);
+        ExportTrafficCommand = new RelayCommand(() => RunReported(ExportTraffic), UiCanExportTraffic);
         ToggleTrafficCommand = new RelayCommand(ToggleTraffic);
         ClearTrafficCommand = new RelayCommand(ClearTraffic);
         ClearTrafficFiltersCommand = new RelayCommand(ClearTrafficFilters);
-        ExportTrendCommand = new RelayCommand(ExportTrend, UiCanExportTrend);
+        ExportTrendCommand = new RelayCommand(() => RunReported(ExportTrend), UiCanExportTrend);
         ClearEventsCommand = new RelayCommand(UiClearEvents);
         AcknowledgeAlarmCommand = new RelayCommand(AcknowledgeSelectedAlarm, UiCanAcknowledgeAlarm);
         AcknowledgeAllAlarmsCommand = new RelayCommand(AcknowledgeAllAlarms, UiCanAcknowledgeAlarms);
         ClearAlarmHistoryCommand = new RelayCommand(ClearRecoveredAlarmHistory, UiCanClearResolvedAlarms);
-        ExportAlarmsCommand = new RelayCommand(ExportAlarms, UiCanExportAlarms);
+        ExportAlarmsCommand = new RelayCommand(() => RunReported(ExportAlarms), UiCanExportAlarms);
         ClearAlarmFilterCommand = new RelayCommand(UiClearAlarmFilter);
 
         _statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };

@@ -27,9 +27,10 @@ public sealed class MultiTrendChartControl : FrameworkElement
         Focusable = true;
         ClipToBounds = true;
         // Repaints every 500 ms at Background priority so newly polled samples appear even when no
-        // property changes, and the Unloaded handler stops the timer.
+        // property changes; the Unloaded handler stops the timer and Loaded starts it again.
         var timer = new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Background, (_, _) => InvalidateVisual(), Dispatcher);
         timer.Start();
+        Loaded += (_, _) => timer.Start();
         Unloaded += (_, _) => timer.Stop();
     }
 

@@ -1217,6 +1217,9 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
 
     public void RestoreConfiguration(WorkspacePollingTask saved, bool copy = false)
     {
+        // Active alarms of the rows about to be dropped are ended while the window id and rows
+        // still name them.
+        ClosePointAlarms("配置变更");
         _suspendPointUpdates = true;
         try
         {
@@ -1254,6 +1257,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
             PointId = copy ? Guid.NewGuid() : p.PointId,
             ProtocolAddress = p.ProtocolAddress ?? start + p.Offset
         }).ToList() ?? [];
+        ClosePointAlarms("配置变更");
         DataRows.Clear();
         RebuildDataPoints();
         if ((points is null || points.Count == 0) && !string.IsNullOrWhiteSpace(legacyPointNames))
@@ -1878,9 +1882,10 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         CurrentQuality = quality;
         foreach (var row in DataRows)
         {
+            var changed = row.Quality != quality;
             // An active HIGH or LOW alarm is told about the quality change before the row takes on
             // the new quality, while the difference can still be seen.
-            if (row.Quality != quality && row.AlarmState is "HIGH" or "LOW")
+            if (changed && row.AlarmState is "HIGH" or "LOW")
             {
                 PublishAlarmQuality(row, row.AlarmState == "HIGH" ? AlarmLevel.High : AlarmLevel.Low, quality);
             }
@@ -1892,7 +1897,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
                 evaluator.ResetPending();
             // Each degraded quality change is written to CSV with the held value, so the file
             // shows when data stopped being live.
-            if (quality != DataQuality.Good)
+            if (changed && quality != DataQuality.Good)
             {
                 RecordPoint(row, DateTimeOffset.Now);
             }

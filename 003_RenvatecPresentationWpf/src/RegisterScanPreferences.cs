@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Renvatec.Protocol;
 
 namespace Renvatec.Presentation.Wpf;
@@ -70,7 +71,9 @@ internal sealed class RegisterScanPreferencesFile
     public int Version { get; init; } = 1;
 
     /// <summary>
-    /// Device keys match without regard to case, so "PLC1" and "plc1" share one entry.
+    /// Device keys match without regard to case, so "PLC1" and "plc1" share one entry. Loading
+    /// fills this dictionary instead of replacing it, so the comparer survives a reload.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, RegisterScanPreferences> Devices { get; init; } = new(StringComparer.OrdinalIgnoreCase);
 }

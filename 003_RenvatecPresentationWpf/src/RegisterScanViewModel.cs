@@ -403,7 +403,13 @@ public sealed class RegisterScanViewModel : BindableBase, IDisposable
         })));
         // The UTF-8 byte order mark is written so spreadsheet programs detect the encoding of the
         // non-ASCII status text.
-        File.WriteAllLines(dialog.FileName, lines, new UTF8Encoding(true));
+        try { File.WriteAllLines(dialog.FileName, lines, new UTF8Encoding(true)); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // A locked file or a folder without write access is reported in the status line.
+            StatusText = $"导出失败：{ex.Message}";
+            return;
+        }
         StatusText = $"已导出 {rows.Length} 条扫描结果：{dialog.FileName}";
     }
 
