@@ -41,13 +41,13 @@ public sealed class PointAlarmEvaluator
         var next = AlarmLevel.Normal;
         // While an alarm is active, it holds until the value passes the hysteresis bound: with a
         // high limit of 100 and hysteresis of 5, it holds while the value is above 95.
-        if (Current == AlarmLevel.High && configuration.HighAlarm is decimal highBead &&
-            number.CompareTo(highBead - configuration.HighHysteresis) > 0)
+        if (Current == AlarmLevel.High && configuration.HighAlarm is decimal highLimit &&
+            number.CompareTo(highLimit - configuration.HighHysteresis) > 0)
         {
             next = AlarmLevel.High;
         }
-        else if (Current == AlarmLevel.Low && configuration.LowAlarm is decimal lowBead &&
-                 number.CompareTo(lowBead + configuration.LowHysteresis) < 0)
+        else if (Current == AlarmLevel.Low && configuration.LowAlarm is decimal lowLimit &&
+                 number.CompareTo(lowLimit + configuration.LowHysteresis) < 0)
         {
             next = AlarmLevel.Low;
         }

@@ -49,7 +49,7 @@ public static class PointBulkParsePlanner
         {
             // Target addresses with no existing point get a fresh definition with a generated,
             // non-custom name.
-            var existing = effective.TryGetValue(start, out var current0) ? current0 : new WorkspaceDataPoint { ProtocolAddress = start, Offset = start - readStart, Name = $"Register_{start}", IsCustomName = false };
+            var existing = effective.TryGetValue(start, out var stored) ? stored : new WorkspaceDataPoint { ProtocolAddress = start, Offset = start - readStart, Name = $"Register_{start}", IsCustomName = false };
             result.Add(existing with
             {
                 ProtocolAddress = start,

@@ -183,7 +183,6 @@ public static class PointConfiguration
         }
 
         var missing = new List<int>();
-        var effectiveFillGaps = fillGaps;
         // Gaps are filled with default-typed points; a gap too short for a multi-register default
         // is only recorded in missing.
         for (var gap = startAddress; gap < startAddress + quantity; gap++)
@@ -192,7 +191,7 @@ public static class PointConfiguration
                 continue;
 
             var count = isBit ? 1 : defaultConfiguration.RegisterCount;
-            if (!effectiveFillGaps || gap + count > startAddress + quantity ||
+            if (!fillGaps || gap + count > startAddress + quantity ||
                 Enumerable.Range(gap, count).Any(occupied.ContainsKey))
             {
                 missing.Add(gap);

@@ -74,7 +74,6 @@ public static class PointSampleDecoder
         catch (Exception ex) when (ex is ArgumentException or OverflowException)
         {
             // 解码失败时仍保留片段的原始十六进制
-            var error = ex.Message;
             return new PointSample(
                 point.Definition.PointId,
                 configuration,
@@ -83,7 +82,7 @@ public static class PointSampleDecoder
                 "--",
                 null,
                 DataQuality.Invalid,
-                error);
+                ex.Message);
         }
     }
 }

@@ -17,7 +17,7 @@ public static class SerialPayloadCodec
 
     public static string Format(ReadOnlySpan<byte> data, SerialPayloadFormat format) => format switch
     {
-        SerialPayloadFormat.Hex => Convert.ToHexString(data).Replace("-", " ").Chunk(2).Select(chunk => new string(chunk)).Aggregate("", (left, right) => left.Length == 0 ? right : left + " " + right),
+        SerialPayloadFormat.Hex => string.Join(" ", Convert.ToHexString(data).Chunk(2).Select(chunk => new string(chunk))),
         SerialPayloadFormat.Ascii => Encoding.ASCII.GetString(data),
         SerialPayloadFormat.Mixed => FormatMixed(data),
         _ => throw new ArgumentOutOfRangeException(nameof(format))

@@ -195,7 +195,7 @@ public static class TelemetryEventSchema
             JsonElement { ValueKind: JsonValueKind.Number } element when element.TryGetInt64(out var v) => v,
             _ => -1
         };
-        return number is >= 0 and <= long.MaxValue && number <= maximum;
+        return number >= 0 && number <= maximum;
     }
 
     private static HashSet<string> Keys(string text) =>
