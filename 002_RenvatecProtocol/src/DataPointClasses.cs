@@ -86,10 +86,10 @@ public static class DataPointMultiParser
     {
         var definitions = new List<(string, DisplayDataType, ByteOrder?)>
         {
-            ("UInt16", DisplayDataType.UInt16, Protocol.ByteOrder.Abcd),
-            ("UInt16_BA", DisplayDataType.UInt16, Protocol.ByteOrder.Badc),
-            ("Int16", DisplayDataType.Int16, Protocol.ByteOrder.Abcd),
-            ("Int16_BA", DisplayDataType.Int16, Protocol.ByteOrder.Badc)
+            ("UInt16", DisplayDataType.UInt16, ByteOrder.Abcd),
+            ("UInt16_BA", DisplayDataType.UInt16, ByteOrder.Badc),
+            ("Int16", DisplayDataType.Int16, ByteOrder.Abcd),
+            ("Int16_BA", DisplayDataType.Int16, ByteOrder.Badc)
         };
 
         foreach (var type in new[] { DisplayDataType.UInt32, DisplayDataType.Int32, DisplayDataType.Float32, DisplayDataType.UInt64, DisplayDataType.Int64, DisplayDataType.Float64 })
@@ -169,7 +169,7 @@ public static class DataValueEncoder
         if (!double.IsFinite(raw)) throw new ArgumentOutOfRangeException(nameof(input), "反向换算结果超出范围。");
         var bytes = type switch
         {
-            DisplayDataType.UInt16 => UInt16Bytes(ToInteger(raw, 0, ushort.MaxValue, "UInt16")),
+            DisplayDataType.UInt16 => UInt16Bytes((ushort)ToInteger(raw, 0, ushort.MaxValue, "UInt16")),
             DisplayDataType.Int16 => Int16Bytes((short)ToInteger(raw, short.MinValue, short.MaxValue, "Int16")),
             DisplayDataType.UInt32 => UInt32Bytes((uint)ToInteger(raw, uint.MinValue, uint.MaxValue, "UInt32")),
             DisplayDataType.Int32 => Int32Bytes((int)ToInteger(raw, int.MinValue, int.MaxValue, "Int32")),
@@ -183,7 +183,7 @@ public static class DataValueEncoder
         bytes = ApplyOrder(bytes, byteOrder);
         var registers = new ushort[bytes.Length / 2];
         // Each register is read big-endian from the reordered bytes.
-        for (var offset2 = 0; offset2 < registers.Length; offset2++) registers[offset2] = BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(offset2 * 2, 2));
+        for (var index = 0; index < registers.Length; index++) registers[index] = BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(index * 2, 2));
         return registers;
     }
 
@@ -207,11 +207,11 @@ public static class DataValueEncoder
     private static float ToFiniteSingle(double value)
     {
         var single = (float)value;
-        if (!float.IsFinite((float)value)) throw new ArgumentOutOfRangeException(nameof(value), "Float32 数值超出允许范围。");
+        if (!float.IsFinite(single)) throw new ArgumentOutOfRangeException(nameof(value), "Float32 数值超出允许范围。");
         return single;
     }
 
-    private static byte[] UInt16Bytes(double value) { var bytes = new byte[2]; BinaryPrimitives.WriteUInt16BigEndian(bytes, (ushort)value); return bytes; }
+    private static byte[] UInt16Bytes(ushort value) { var bytes = new byte[2]; BinaryPrimitives.WriteUInt16BigEndian(bytes, value); return bytes; }
     private static byte[] Int16Bytes(short value) { var bytes = new byte[2]; BinaryPrimitives.WriteInt16BigEndian(bytes, value); return bytes; }
     private static byte[] UInt32Bytes(uint value) { var bytes = new byte[4]; BinaryPrimitives.WriteUInt32BigEndian(bytes, value); return bytes; }
     private static byte[] Int32Bytes(int value) { var bytes = new byte[4]; BinaryPrimitives.WriteInt32BigEndian(bytes, value); return bytes; }

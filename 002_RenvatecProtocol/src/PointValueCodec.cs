@@ -96,16 +96,9 @@ public static class PointValueCodec
         // CDAB on 4 or 8 bytes: the upper half is moved in front of the lower half. Example: bytes
         // 01 02 03 04 become 03 04 01 02.
         var half = result.Length / 2;
-        var high = result.AsSpan(half).ToArray();
-        var low = result.AsSpan(0, half).ToArray();
-        int cursor = 0;
-        var output = new byte[high.Length + low.Length];
-        ReadOnlySpan<byte> highSource = high;
-        highSource.CopyTo(output.AsSpan(cursor, highSource.Length));
-        cursor += highSource.Length;
-        ReadOnlySpan<byte> lowSource = low;
-        lowSource.CopyTo(output.AsSpan(cursor, lowSource.Length));
-        cursor += lowSource.Length;
+        var output = new byte[result.Length];
+        result.AsSpan(half).CopyTo(output);
+        result.AsSpan(0, half).CopyTo(output.AsSpan(half));
         return output;
     }
 
@@ -121,18 +114,18 @@ public static class PointValueCodec
         // long read fails here instead of inside Reorder.
         if (data.Length != DataValueEncoder.RegisterWidth(type) * 2)
             throw new ArgumentException("寄存器数量与解析类型不匹配。", nameof(data));
-        var next = Reorder(data, order);
+        var ordered = Reorder(data, order);
         var hex = string.Join(" ", Convert.ToHexString(data).Chunk(4).Select(chars => new string(chars)));
         if (IsInteger(type))
         {
             var raw = type switch
             {
-                DisplayDataType.UInt16 => (decimal)BinaryPrimitives.ReadUInt16BigEndian(next),
-                DisplayDataType.Int16 => (decimal)BinaryPrimitives.ReadInt16BigEndian(next),
-                DisplayDataType.UInt32 => (decimal)BinaryPrimitives.ReadUInt32BigEndian(next),
-                DisplayDataType.Int32 => (decimal)BinaryPrimitives.ReadInt32BigEndian(next),
-                DisplayDataType.UInt64 => (decimal)BinaryPrimitives.ReadUInt64BigEndian(next),
-                DisplayDataType.Int64 => (decimal)BinaryPrimitives.ReadInt64BigEndian(next),
+                DisplayDataType.UInt16 => (decimal)BinaryPrimitives.ReadUInt16BigEndian(ordered),
+                DisplayDataType.Int16 => (decimal)BinaryPrimitives.ReadInt16BigEndian(ordered),
+                DisplayDataType.UInt32 => (decimal)BinaryPrimitives.ReadUInt32BigEndian(ordered),
+                DisplayDataType.Int32 => (decimal)BinaryPrimitives.ReadInt32BigEndian(ordered),
+                DisplayDataType.UInt64 => (decimal)BinaryPrimitives.ReadUInt64BigEndian(ordered),
+                DisplayDataType.Int64 => (decimal)BinaryPrimitives.ReadInt64BigEndian(ordered),
                 _ => throw new ArgumentOutOfRangeException(nameof(type))
             };
             var value = raw * scale + engineeringOffset;
@@ -141,15 +134,15 @@ public static class PointValueCodec
         }
         // Floats are scaled in double, not decimal, because NaN, infinities and float magnitudes
         // cannot be represented as decimal.
-        var raw2 = type == DisplayDataType.Float32
-            ? BitConverter.Int32BitsToSingle(BinaryPrimitives.ReadInt32BigEndian(next))
-            : BitConverter.Int64BitsToDouble(BinaryPrimitives.ReadInt64BigEndian(next));
-        var converted = raw2 * (double)scale + (double)engineeringOffset;
-        if (!double.IsFinite(raw2) || !double.IsFinite(converted))
+        var rawFloat = type == DisplayDataType.Float32
+            ? BitConverter.Int32BitsToSingle(BinaryPrimitives.ReadInt32BigEndian(ordered))
+            : BitConverter.Int64BitsToDouble(BinaryPrimitives.ReadInt64BigEndian(ordered));
+        var converted = rawFloat * (double)scale + (double)engineeringOffset;
+        if (!double.IsFinite(rawFloat) || !double.IsFinite(converted))
             throw new ArgumentException("解析结果不是有限数值。");
         // G9 and G17 give enough digits that the text parses back to the same float or double.
-        var raw2Text = raw2.ToString(type == DisplayDataType.Float32 ? "G9" : "G17", CultureInfo.InvariantCulture);
-        return new(hex, raw2Text, new(default, converted));
+        var rawText = rawFloat.ToString(type == DisplayDataType.Float32 ? "G9" : "G17", CultureInfo.InvariantCulture);
+        return new(hex, rawText, new(default, converted));
     }
 
     public static ushort[] Encode(string input, DisplayDataType type, ByteOrder order, decimal scale, decimal engineeringOffset)
