@@ -247,13 +247,13 @@ public partial class BusScanWindow : Window
         // Rows whose Kind is "从站" count as slaves. All other responded rows count as parameter
         // candidates. Rows with no response count for neither.
         var foundSlaves = TargetScanResults.Count(row => row.Kind == "从站" && row.Responded);
-        var validoptions = TargetScanResults.Count(row => row.Kind != "从站" && row.Responded);
-        FoundCountText = validoptions > 0
+        var parameterCandidates = TargetScanResults.Count(row => row.Kind != "从站" && row.Responded);
+        FoundCountText = parameterCandidates > 0
             ? Localization.AppLanguageManager.Format(
                 "已发现从站 {0} · 有效参数候选 {1}",
                 "Slaves found: {0} · Valid parameter candidates: {1}",
                 foundSlaves,
-                validoptions)
+                parameterCandidates)
             : Localization.AppLanguageManager.Format(
                 "已发现从站 {0}",
                 "Slaves found: {0}",

@@ -287,11 +287,6 @@ public sealed partial class MainViewModel
         }
     }
 
-    /// <summary>
-    /// Opens the workspace file at path: the same load path as the project open command.
-    /// </summary>
-    public Task<WorkspaceLayout> OpenProjectAsync(string path) => ApplyProjectLayoutPreferencesAsync(path);
-
     public (bool Allowed, string Message) CheckCapability(Capability capability)
     {
         var allowed = _licenseManager.IsAllowed(capability, out var reason);

@@ -24,8 +24,7 @@ public sealed class PointConfigurationEditorViewModel : BindableBase
         _defaults = defaults;
         IsDefaults = settings is null;
         IsBatch = settings is { Count: > 1 };
-        var source = (settings?.FirstOrDefault() ?? DefaultsAsSettings(defaults));
-        Load(source, settings);
+        Load(settings?.FirstOrDefault() ?? DefaultsAsSettings(defaults), settings);
     }
 
     public bool IsDefaults { get; }
@@ -70,20 +69,20 @@ public sealed class PointConfigurationEditorViewModel : BindableBase
             ? $"{"默认解析".T()}：{_defaults.DataType} · {PointValueCodec.OrderLabel(_defaults.DataType, _defaults.ByteOrder)}"
             : $"{DataType} · {PointValueCodec.OrderLabel(DataType, ByteOrder)}";
 
-    public static PointSettings DefaultsAsSettings(PointDefaults d) => new()
+    public static PointSettings DefaultsAsSettings(PointDefaults defaults) => new()
     {
         ParseMode = PointSettingMode.Override,
-        DataType = d.DataType,
-        ByteOrder = d.ByteOrder,
-        Scale = PointSetting.Custom(d.Scale),
-        EngineeringOffset = PointSetting.Custom(d.EngineeringOffset),
-        Unit = PointSetting.Custom(d.Unit),
-        LowAlarm = string.IsNullOrWhiteSpace(d.LowAlarm) ? PointSetting.Off : PointSetting.Custom(d.LowAlarm),
-        HighAlarm = string.IsNullOrWhiteSpace(d.HighAlarm) ? PointSetting.Off : PointSetting.Custom(d.HighAlarm),
-        LowHysteresis = PointSetting.Custom(d.LowHysteresis),
-        HighHysteresis = PointSetting.Custom(d.HighHysteresis),
-        ConsecutiveSamples = PointSetting.Custom(d.ConsecutiveSamples),
-        DecimalPlaces = PointSetting.Custom(d.DecimalPlaces)
+        DataType = defaults.DataType,
+        ByteOrder = defaults.ByteOrder,
+        Scale = PointSetting.Custom(defaults.Scale),
+        EngineeringOffset = PointSetting.Custom(defaults.EngineeringOffset),
+        Unit = PointSetting.Custom(defaults.Unit),
+        LowAlarm = string.IsNullOrWhiteSpace(defaults.LowAlarm) ? PointSetting.Off : PointSetting.Custom(defaults.LowAlarm),
+        HighAlarm = string.IsNullOrWhiteSpace(defaults.HighAlarm) ? PointSetting.Off : PointSetting.Custom(defaults.HighAlarm),
+        LowHysteresis = PointSetting.Custom(defaults.LowHysteresis),
+        HighHysteresis = PointSetting.Custom(defaults.HighHysteresis),
+        ConsecutiveSamples = PointSetting.Custom(defaults.ConsecutiveSamples),
+        DecimalPlaces = PointSetting.Custom(defaults.DecimalPlaces)
     };
 
     public void Load(PointSettings settings, IReadOnlyList<PointSettings>? multiple = null)
@@ -96,13 +95,13 @@ public sealed class PointConfigurationEditorViewModel : BindableBase
         _byteOrder = PointValueCodec.NormalizeByteOrder(_dataType, settings.ParseMode == PointSettingMode.Inherit ? _defaults.ByteOrder : settings.ByteOrder);
         Fields.Clear();
         var defaults = DefaultsAsSettings(_defaults);
-        foreach (var f in new (string Key, string Name)[] { ("Scale", "系数"), ("EngineeringOffset", "偏移量"), ("Unit", "单位"), ("LowAlarm", "预警下限"), ("HighAlarm", "预警上限"), ("LowHysteresis", "低限回差"), ("HighHysteresis", "高限回差"), ("ConsecutiveSamples", "连续样本数"), ("DecimalPlaces", "小数位（空为自动）") })
+        foreach (var field in new (string Key, string Name)[] { ("Scale", "系数"), ("EngineeringOffset", "偏移量"), ("Unit", "单位"), ("LowAlarm", "预警下限"), ("HighAlarm", "预警上限"), ("LowHysteresis", "低限回差"), ("HighHysteresis", "高限回差"), ("ConsecutiveSamples", "连续样本数"), ("DecimalPlaces", "小数位（空为自动）") })
         {
-            var p = typeof(PointSettings).GetProperty(f.Key)!;
-            var value = (PointSetting)p.GetValue(settings)!;
-            var resolved = ((PointSetting)p.GetValue(defaults)!).Value;
-            var differs = multiple?.Select(s => p.GetValue(s)).Distinct().Count() > 1;
-            var editor = new PointFieldEditor(f.Key, f.Name, value, resolved, IsDefaults, IsBatch, differs);
+            var property = typeof(PointSettings).GetProperty(field.Key)!;
+            var value = (PointSetting)property.GetValue(settings)!;
+            var resolved = ((PointSetting)property.GetValue(defaults)!).Value;
+            var differs = multiple?.Select(s => property.GetValue(s)).Distinct().Count() > 1;
+            var editor = new PointFieldEditor(field.Key, field.Name, value, resolved, IsDefaults, IsBatch, differs);
             editor.Changed += () => { if (!_loading) Changed?.Invoke(); };
             Fields.Add(editor);
         }
@@ -137,20 +136,20 @@ public sealed class PointConfigurationEditorViewModel : BindableBase
 
     public PointDefaults ToDefaults()
     {
-        var s = Patch(new PointSettings());
+        var settings = Patch(new PointSettings());
         return new PointDefaults
         {
-            DataType = s.DataType,
-            ByteOrder = s.ByteOrder,
-            Scale = s.Scale.Value,
-            EngineeringOffset = s.EngineeringOffset.Value,
-            Unit = s.Unit.Value,
-            LowAlarm = s.LowAlarm.Mode == PointSettingMode.Disabled ? "" : s.LowAlarm.Value,
-            HighAlarm = s.HighAlarm.Mode == PointSettingMode.Disabled ? "" : s.HighAlarm.Value,
-            LowHysteresis = s.LowHysteresis.Value,
-            HighHysteresis = s.HighHysteresis.Value,
-            ConsecutiveSamples = s.ConsecutiveSamples.Value,
-            DecimalPlaces = s.DecimalPlaces.Value
+            DataType = settings.DataType,
+            ByteOrder = settings.ByteOrder,
+            Scale = settings.Scale.Value,
+            EngineeringOffset = settings.EngineeringOffset.Value,
+            Unit = settings.Unit.Value,
+            LowAlarm = settings.LowAlarm.Mode == PointSettingMode.Disabled ? "" : settings.LowAlarm.Value,
+            HighAlarm = settings.HighAlarm.Mode == PointSettingMode.Disabled ? "" : settings.HighAlarm.Value,
+            LowHysteresis = settings.LowHysteresis.Value,
+            HighHysteresis = settings.HighHysteresis.Value,
+            ConsecutiveSamples = settings.ConsecutiveSamples.Value,
+            DecimalPlaces = settings.DecimalPlaces.Value
         };
     }
 

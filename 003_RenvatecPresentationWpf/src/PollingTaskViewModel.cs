@@ -804,7 +804,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
     {
         ArgumentNullException.ThrowIfNull(row);
         var telemetryStarted = DateTimeOffset.UtcNow;
-        var telemetryStarted2 = false;
+        var writeConfirmed = false;
         var telemetryResult = "success";
         var telemetryErrorCategory = "";
         try
@@ -849,7 +849,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
             if (IsRegisterTask) ValidatePointWrite(row, prompt.Address, prompt.RegisterValues.Count, configVersion);
             // Write telemetry is recorded only once a confirmed write is about to be built;
             // cancelled or rejected prompts are not counted.
-            telemetryStarted2 = true;
+            writeConfirmed = true;
             ModbusRequest request;
             if (SelectedFunction.Function == ModbusFunction.ReadCoils)
             {
@@ -959,7 +959,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         }
         finally
         {
-            if (telemetryStarted2)
+            if (writeConfirmed)
             {
                 _telemetry.Track("write.completed", new Dictionary<string, object?>
                 {
@@ -1122,7 +1122,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         }
         // The layout is built before any field is assigned, so a failing configuration leaves the
         // current state untouched.
-        var layout = PointConfiguration.BuildLayout((int)request.Address, request.Quantity, defaults, definitions, !IsRegisterTask);
+        var layout = PointConfiguration.BuildLayout(request.Address, request.Quantity, defaults, definitions, !IsRegisterTask);
 
         SetDefaultFields(defaults);
         CommitLayout(layout, sourceChanged: false);
@@ -1185,7 +1185,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         // In a copy, each point gets a fresh id, and the same mapping is used for the trend point
         // so it still matches.
         var ids = CapturePointDefinitions().ToDictionary(p => p.PointId, p => copy ? Guid.NewGuid() : p.PointId);
-        var snapshot = new WorkspacePollingTask
+        return new WorkspacePollingTask
         {
             WindowId = copy ? Guid.NewGuid() : WindowId,
             Name = Name,
@@ -1212,7 +1212,6 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
             TrendPointId = TrendDataRow is { } trend && ids.TryGetValue(trend.PointId, out var trendId) ? trendId : null,
             Points = [.. CapturePointDefinitions().Select(p => p with { PointId = ids[p.PointId] })]
         };
-        return snapshot;
     }
 
     public void RestoreConfiguration(WorkspacePollingTask saved, bool copy = false)
@@ -1297,7 +1296,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
                 : p)];
         var request = CreateReadRequest();
         return PointConfiguration.BuildLayout(
-            (int)request.Address,
+            request.Address,
             request.Quantity,
             GetPointDefaults(),
             definitions,
@@ -1362,8 +1361,8 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
 
     public (int Start, int Count) GetBulkParseReadRange()
     {
-        var r = CreateReadRequest();
-        return ((int)r.Address, (int)r.Quantity);
+        var request = CreateReadRequest();
+        return (request.Address, request.Quantity);
     }
 
     public PointLayout PreviewBulkParse(DisplayDataType type, ByteOrder order, int protocolStart, long expectedRevision) =>
@@ -1386,7 +1385,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         var request = CreateReadRequest();
         var normalized = PointValueCodec.NormalizeByteOrder(type, order);
         return PointBulkParsePlanner.BuildLayout(
-            (int)request.Address,
+            request.Address,
             request.Quantity,
             GetPointDefaults(),
             CapturePointDefinitions(),
@@ -1423,7 +1422,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         // Building a read request here only checks the draft; it throws if the quantity or range
         // is not allowed.
         ModbusCodec.CreateRead(unit, function, address, quantity);
-        return PointConfiguration.BuildLayout((int)address, quantity, draft.GetPointDefaults(), CapturePointDefinitions(), draft.FunctionCode is 1 or 2);
+        return PointConfiguration.BuildLayout(address, quantity, draft.GetPointDefaults(), CapturePointDefinitions(), draft.FunctionCode is 1 or 2);
     }
 
     public void ApplyWindowConfiguration(WorkspacePollingTask draft)
@@ -1502,7 +1501,7 @@ public sealed class PollingTaskViewModel : BindableBase, IAsyncDisposable
         try
         {
             var request = CreateReadRequest();
-            var layout = PointConfiguration.BuildLayout((int)request.Address, request.Quantity, GetPointDefaults(), CapturePointDefinitions(), !IsRegisterTask);
+            var layout = PointConfiguration.BuildLayout(request.Address, request.Quantity, GetPointDefaults(), CapturePointDefinitions(), !IsRegisterTask);
             CommitLayout(layout, false);
         }
         catch (Exception ex) when (ex is ArgumentException or OverflowException or FormatException)

@@ -27,13 +27,13 @@ public sealed record RegisterScanRow(
         var functionText = function == ModbusFunction.ReadHoldingRegisters ? "FC03" : "FC04";
         // Converts the zero-based protocol address to 1-based register numbering, e.g. holding
         // address 5 becomes 40006 and input address 5 becomes 30006.
-        var tradition = (function == ModbusFunction.ReadHoldingRegisters ? 40001 : 30001) + evidence.Address;
+        var traditionalAddress = (function == ModbusFunction.ReadHoldingRegisters ? 40001 : 30001) + evidence.Address;
         var value = evidence.Value;
         return new RegisterScanRow(
             function,
             functionText,
             evidence.Address,
-            tradition.ToString(CultureInfo.InvariantCulture),
+            traditionalAddress.ToString(CultureInfo.InvariantCulture),
             evidence.Status,
             StatusText(evidence.Status),
             value.HasValue ? $"0x{value.Value:X4}" : "",

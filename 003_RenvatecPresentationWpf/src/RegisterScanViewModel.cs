@@ -63,8 +63,8 @@ public sealed class RegisterScanViewModel : BindableBase, IDisposable
         var preferences = RegisterScanPreferencesStore.Load(_device.ScanPreferenceKey);
         // A valid unit ID passed in by the caller (1..247) takes priority over the saved
         // preference; anything else falls back to the preference, then to 1.
-        _unitId = byte.TryParse(initialUnitId, out var seedSlave) && seedSlave is >= 1 and <= 247
-            ? seedSlave.ToString(CultureInfo.InvariantCulture)
+        _unitId = byte.TryParse(initialUnitId, out var initialUnit) && initialUnit is >= 1 and <= 247
+            ? initialUnit.ToString(CultureInfo.InvariantCulture)
             : preferences?.UnitId ?? "1";
         // Only the two register read functions are accepted from stored preferences; any other
         // stored function falls back to holding registers.

@@ -21,7 +21,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
     {
         var dialog = new SaveFileDialog { Title = AppLanguageManager.T("导出串口高级模式历史"), Filter = AppLanguageManager.T("CSV 文件 (*.csv)|*.csv"), FileName = $"serial-history-{DateTime.Now:yyyyMMdd-HHmmss}.csv" };
         if (dialog.ShowDialog() != true) return;
-        var lines = new List<string> { $"Timestamp,Operation,Parameters,Transmit,Receive,Matched,Detail" };
+        var lines = new List<string> { "Timestamp,Operation,Parameters,Transmit,Receive,Matched,Detail" };
         // Matched is left unquoted, and a null value becomes an empty cell.
         lines.AddRange(SerialTrafficHistory.Select(row => string.Join(",", Csv(row.Timestamp.ToString("O")), Csv(row.Operation), Csv(row.Parameters), Csv(row.Transmit), Csv(row.Receive), row.Matched?.ToString() ?? "", Csv(row.Detail))));
         // The UTF-8 byte order mark helps spreadsheet tools recognise the encoding of non-ASCII
@@ -30,11 +30,6 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         AddEvent("EXPORT", AppLanguageManager.Format("串口历史已导出：{0}", "Serial history exported: {0}", dialog.FileName));
         _telemetry.Track("export.completed", new Dictionary<string, object?> { ["exportType"] = "serial_history", ["result"] = "success" });
     }
-
-    /// <summary>
-    /// Every field is quoted and embedded quotes are doubled, so commas, quotes and line breaks in
-    /// a value stay inside one CSV cell.
-    /// </summary>
 
     private void SaveSerialTemplate()
     {

@@ -36,12 +36,12 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         {
             lines.AddRange(task.TrendPoints.Select(point => string.Join(",",
                 point.Timestamp.ToString("O"),
-                CsvCell(SelectedDevice.Name),
-                CsvCell(task.Name),
+                Csv(SelectedDevice.Name),
+                Csv(task.Name),
                 point.Value.ToString(CultureInfo.InvariantCulture),
-                CsvCell(point.Unit),
-                CsvCell(point.PointId.ToString()),
-                CsvCell(point.ConfigurationVersion))));
+                Csv(point.Unit),
+                Csv(point.PointId.ToString()),
+                Csv(point.ConfigurationVersion))));
         }
         // The UTF-8 BOM lets spreadsheet tools detect the encoding of non-ASCII device names.
         File.WriteAllLines(dialog.FileName, lines, new UTF8Encoding(true));
@@ -92,8 +92,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         // The spreadsheet is written on a worker thread so the UI stays responsive. The export
         // folder is remembered only after a successful write.
         await Task.Run(() => StationPointTableExporter.Export(dialog.FilePath, table));
-        string? exportedDirectory = Path.GetDirectoryName(dialog.FilePath);
-        _pointTableExportDirectory = exportedDirectory;
+        _pointTableExportDirectory = Path.GetDirectoryName(dialog.FilePath);
         AddEvent("EXPORT", AppLanguageManager.Format("从站点位表已导出：{0}", "Slave point table exported: {0}", dialog.FilePath));
         _telemetry.Track("export.completed", new Dictionary<string, object?>
         {
@@ -414,21 +413,10 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
     }
 
     /// <summary>
-    /// Csv, CsvField and CsvCell produce the same output: the value wrapped in quotes with each
-    /// inner quote doubled, so a"b becomes "a""b".
+    /// The value wrapped in quotes with each inner quote doubled, so a"b becomes "a""b".
     /// </summary>
     internal static string Csv(string value)
     {
         return '"' + value.Replace("\"", "\"\"") + '"';
-    }
-
-    internal static string CsvField(string value)
-    {
-        return '"' + value.Replace("\"", new string('"', 2)) + '"';
-    }
-
-    internal static string CsvCell(string value)
-    {
-        return "\"" + value.Replace("\"", "\"\"") + "\"";
     }
 }

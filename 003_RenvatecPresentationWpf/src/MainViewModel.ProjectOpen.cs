@@ -15,7 +15,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
     /// Loads the project file, tears down the current workspace and rebuilds devices, tasks,
     /// toolbars and selection from it, then returns the saved layout to the caller.
     /// </summary>
-    private async Task<WorkspaceLayout> ApplyProjectLayoutPreferencesAsync(string path)
+    public async Task<WorkspaceLayout> OpenProjectAsync(string path)
     {
         WorkspaceProjectLoadResult loadResult = await _projectStore.LoadWithRecoveryAsync(path);
         WorkspaceProject project = loadResult.Project;
@@ -91,7 +91,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         // Counters continue after the loaded items; two devices with five tasks give a next device
         // number of 3 and a next task number of 6.
         _deviceNumber = Devices.Count + 1;
-        _taskNumber = Devices.Sum((DeviceViewModel device) => device.Tasks.Count) + 1;
+        _taskNumber = Devices.Sum(device => device.Tasks.Count) + 1;
         ShowFileToolbar = project.Layout.ShowFileToolbar;
         ShowConnectionToolbar = project.Layout.ShowConnectionToolbar;
         ShowRunToolbar = project.Layout.ShowRunToolbar;
@@ -102,7 +102,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         // An out-of-range saved index falls back to the first device, or to null when the project
         // has no devices.
         SelectedDevice = Devices.ElementAtOrDefault(project.Layout.SelectedDeviceIndex) ?? Devices.FirstOrDefault();
-        SelectedTask = (SelectedDevice?.Tasks.ElementAtOrDefault(project.Layout.SelectedTaskIndex)) ?? SelectedDevice?.Tasks.FirstOrDefault();
+        SelectedTask = SelectedDevice?.Tasks.ElementAtOrDefault(project.Layout.SelectedTaskIndex) ?? SelectedDevice?.Tasks.FirstOrDefault();
         CurrentProjectPath = Path.GetFullPath(path);
         ProjectStatus = AppLanguageManager.Format("已打开 · {0} · 安全状态", "Opened · {0} · Safe state", Path.GetFileName(path));
         if (loadResult.LoadedFromBackup)
@@ -116,7 +116,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         {
             ["result"] = "success",
             ["deviceCountBucket"] = CountBucket(Devices.Count),
-            ["taskCountBucket"] = CountBucket(Devices.Sum((DeviceViewModel device) => device.Tasks.Count))
+            ["taskCountBucket"] = CountBucket(Devices.Sum(device => device.Tasks.Count))
         });
         RebuildNavigationTree();
         RefreshCommands();
