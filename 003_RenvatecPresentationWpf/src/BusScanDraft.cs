@@ -80,11 +80,11 @@ public sealed class BusScanDraft : BindableBase
         // Raw baud detection checks only rates and attempts, not the parity, data-bit or stop-bit
         // candidates.
         if (operation == "raw-baud") return;
-        int parity = ValidateCandidates(ParityCandidates, DeviceViewModel.ParityOptions, "校验位"), dataBits = ValidateCandidates(DataBitsCandidates, DeviceViewModel.DataBitOptions, "数据位"), stopBits = ValidateCandidates(StopBitsCandidates, DeviceViewModel.StopBitOptions, "停止位");
+        int parityCount = ValidateCandidates(ParityCandidates, DeviceViewModel.ParityOptions, "校验位"), dataBitsCount = ValidateCandidates(DataBitsCandidates, DeviceViewModel.DataBitOptions, "数据位"), stopBitsCount = ValidateCandidates(StopBitsCandidates, DeviceViewModel.StopBitOptions, "停止位");
         // Every combination of rate and format is probed, so the product is capped. For example, 8
         // rates × 3 parities × 2 data bits × 2 stop bits = 96 passes, but 32 × 3 × 2 × 2 = 384
         // fails.
-        if (rates.Length * parity * dataBits * stopBits > 256) throw new ArgumentException(AppLanguageManager.T("串口参数候选组合不能超过 256 个。"));
+        if (rates.Length * parityCount * dataBitsCount * stopBitsCount > 256) throw new ArgumentException(AppLanguageManager.T("串口参数候选组合不能超过 256 个。"));
     }
     /// <summary>
     /// Returns the number of distinct valid entries, with duplicates compared case-insensitively,

@@ -180,7 +180,7 @@ public partial class BusScanWindow : Window
             Draft.Validate(operation);
             _operationRunning = true;
             RefreshState();
-            var exact = await _viewModel.ExecuteBusScanOperationAsync(
+            var appliedBaudSelection = await _viewModel.ExecuteBusScanOperationAsync(
                 Draft.TargetDevice,
                 operation,
                 () =>
@@ -201,7 +201,7 @@ public partial class BusScanWindow : Window
                         "{0}: scan configuration applied",
                         Draft.TargetDevice.Name));
                 });
-            Draft.RefreshDetectedParameters(exact);
+            Draft.RefreshDetectedParameters(appliedBaudSelection);
         }
         catch (OperationCanceledException) when (_closeWhenStopped)
         {

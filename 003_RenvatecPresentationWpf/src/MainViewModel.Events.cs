@@ -16,12 +16,12 @@ public sealed partial class MainViewModel
         {
             if (notification.Kind == AlarmTransitionKind.Activated)
             {
-                var evt = new AlarmEventViewModel(notification);
+                var alarmEvent = new AlarmEventViewModel(notification);
                 // Indexer assignment means a second Occurred for the same key replaces the tracked
                 // event. The earlier event stays in the history list but can no longer be
                 // recovered through this dictionary.
-                _activeAlarmEvents[notification.Key] = evt;
-                AlarmEvents.Insert(0, evt);
+                _activeAlarmEvents[notification.Key] = alarmEvent;
+                AlarmEvents.Insert(0, alarmEvent);
                 AddEvent("ALARM", $"{notification.Device}/{notification.Window}/{notification.Point}: {notification.Level} {notification.Value} {notification.Unit}");
             }
             else if (notification.Kind == AlarmTransitionKind.QualityChanged)

@@ -266,11 +266,11 @@ public partial class ParameterListView : UserControl
         var cells = PointGrid.SelectedCells.Where(cell => cell.Item is ParameterRowEditor &&
             _copyColumns.ContainsKey(cell.Column)).ToArray();
         // A row picked both as a full row and through a cell must appear once, hence the set.
-        var rowObjects = fullRows.Concat(cells.Select(cell => (ParameterRowEditor)cell.Item)).ToHashSet();
+        var selectedRows = fullRows.Concat(cells.Select(cell => (ParameterRowEditor)cell.Item)).ToHashSet();
         // Rows are taken in the grid's current view order, not selection order, so the pasted
         // block matches what the user sees after sorting or filtering; rows hidden by the filter
         // are left out.
-        var rows = PointGrid.Items.Cast<ParameterRowEditor>().Where(rowObjects.Contains).ToArray();
+        var rows = PointGrid.Items.Cast<ParameterRowEditor>().Where(selectedRows.Contains).ToArray();
         if (rows.Length == 0)
         {
             return null;

@@ -452,10 +452,10 @@ public sealed class RegisterScanViewModel : BindableBase, IDisposable
     private (ushort Start, ushort End) FilterRange()
     {
         var start = ushort.TryParse(FilterStartAddress, out var parsedStart) ? parsedStart : (ushort)0;
-        var end = ushort.TryParse(FilterEndAddress, out var parsedEnd) ? parsedEnd : (ushort)65_535;
+        var end = ushort.TryParse(FilterEndAddress, out var parsedEnd) ? parsedEnd : ushort.MaxValue;
         // An inverted filter range becomes (65535, 0), which no address can satisfy, so both views
         // show nothing rather than silently swapping the bounds.
-        return start > end ? ((ushort)65_535, (ushort)0) : (start, end);
+        return start > end ? (ushort.MaxValue, (ushort)0) : (start, end);
     }
 
     private void RefreshViews()
