@@ -106,7 +106,7 @@ public partial class WriteValueDialog : Window
                 _validatedResult = new WriteValueDialogResult(address, multiple, coils, [], summary);
                 // With batch mode on, even a single coil uses FC15.
                 var function = multiple || coils.Length > 1 ? "FC15" : "FC05";
-                PreviewText.Text = AppLanguageManager.Format($"功能码：{{0}}  起始地址：{{1}}  数量：{{2}}\n值：{{3}}", $"Function: {{0}}  Start address: {{1}}  Quantity: {{2}}\nValues: {{3}}", function, address, coils.Length, summary);
+                PreviewText.Text = AppLanguageManager.Format("功能码：{0}  起始地址：{1}  数量：{2}\n值：{3}", "Function: {0}  Start address: {1}  Quantity: {2}\nValues: {3}", function, address, coils.Length, summary);
             }
             else
             {
@@ -129,7 +129,7 @@ public partial class WriteValueDialog : Window
                 // FC06 only for exactly one register with batch mode off. One value of a
                 // two-register type still goes out as FC16.
                 var function = registers.Length == 1 && !multiple ? "FC06" : "FC16";
-                PreviewText.Text = AppLanguageManager.Format($"功能码：{{0}}  起始地址：{{1}}  寄存器数量：{{2}}\n原始寄存器：{{3}}", $"Function: {{0}}  Start address: {{1}}  Register count: {{2}}\nRaw registers: {{3}}", function, address, registers.Length, summary);
+                PreviewText.Text = AppLanguageManager.Format("功能码：{0}  起始地址：{1}  寄存器数量：{2}\n原始寄存器：{3}", "Function: {0}  Start address: {1}  Register count: {2}\nRaw registers: {3}", function, address, registers.Length, summary);
             }
             ValidationText.Text = "";
         }
