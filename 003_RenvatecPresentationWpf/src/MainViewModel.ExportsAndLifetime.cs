@@ -128,35 +128,7 @@ public sealed partial class MainViewModel : BindableBase, IAsyncDisposable
         WorkspaceProject project = new()
         {
             SavedAtUtc = DateTimeOffset.UtcNow,
-            Devices = Devices.Select(device => new WorkspaceDevice
-            {
-                Name = device.Name,
-                ConnectionMode = device.Mode.ToString(),
-                Host = device.Host,
-                TcpPort = device.TcpPort,
-                TcpConnectTimeoutMilliseconds = device.TcpConnectTimeoutMilliseconds,
-                TcpResponseTimeoutMilliseconds = device.TcpResponseTimeoutMilliseconds,
-                TcpRequestIntervalMilliseconds = device.TcpRequestIntervalMilliseconds,
-                TcpNoDelay = device.TcpNoDelay,
-                TcpKeepAlive = device.TcpKeepAlive,
-                AutoReconnect = device.AutoReconnect,
-                ReconnectDelayMilliseconds = device.ReconnectDelayMilliseconds,
-                MaximumReconnectAttempts = device.MaximumReconnectAttempts,
-                SerialPortName = device.SerialPortName,
-                BaudRate = device.BaudRate,
-                Parity = device.Parity,
-                DataBits = device.DataBits,
-                StopBits = device.StopBits,
-                ResponseTimeoutMilliseconds = device.ResponseTimeoutMilliseconds,
-                WriteTimeoutMilliseconds = device.WriteTimeoutMilliseconds,
-                RequestIntervalMilliseconds = device.RequestIntervalMilliseconds,
-                Handshake = device.Handshake.ToString(),
-                DtrEnable = device.DtrEnable,
-                RtsEnable = device.RtsEnable,
-                ReadBufferSize = device.ReadBufferSize,
-                WriteBufferSize = device.WriteBufferSize,
-                Tasks = device.Tasks.Select(task => task.CaptureConfiguration(copy: false)).ToList()
-            }).ToList(),
+            Devices = Devices.Select(device => CaptureDevice(device, copy: false)).ToList(),
             Layout = layout
         };
         await _projectStore.SaveAsync(path, project);
